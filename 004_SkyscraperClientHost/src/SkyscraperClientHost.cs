@@ -17,7 +17,7 @@ using Autodesk.Revit.C4R;
 using System.Threading.Tasks;
 using Autodesk.Bcg.Diagnostics;
 using SkyscraperClientHost.Util;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Threading;
 
 namespace SkyscraperClientHost

@@ -69,7 +69,7 @@ namespace SkyscraperClientHost.Util
                                             if (!File.Exists(filepath))
                                             {
                                                 SimpleLog.Message("SkyscraperClientHost", "UpiConfig: " + filepath + " not found, trying parent directory");
-                                                filepath = revitAssemblyPath + path.Remove(0, 3);
+                                                filepath = revitAssemblyPath + @"\" + path.Remove(0, 3);
                                             }
                                             build = FileVersionInfo.GetVersionInfo(@filepath).FileVersion;
                                         }

@@ -41,8 +41,11 @@ namespace SkyscraperClientHost.ViewModel
             {
                 return System.Windows.DependencyProperty.UnsetValue;
             }
-            // Returns the member named by the parameter whatever value is; for example, parameter
-            // "Enabled" gives DefaultValueType.Enabled.
+            // An unchecked radio button leaves the choice to the one that was checked.
+            if (value is bool isChecked && !isChecked)
+            {
+                return Binding.DoNothing;
+            }
             return Enum.Parse(targetType, strVal);
         }
     }
