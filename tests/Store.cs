@@ -18,6 +18,12 @@ namespace Tests
             Environment.SetEnvironmentVariable("CLOUD_STORE", path);
         }
 
+        /// <summary>Uses a copy of a data file of the tests.</summary>
+        public static void UseFile(string name)
+        {
+            Use(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Store).Assembly.Location), "data", name)));
+        }
+
         public static CloudData Read()
         {
             return JsonConvert.DeserializeObject<CloudData>(File.ReadAllText(Environment.GetEnvironmentVariable("CLOUD_STORE")));

@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using Autodesk.C4R.Client.Forge.Model.Generic;
 
 using Autodesk.RevitServer.Management.Client.ObjectModel;
+using Project = Autodesk.RevitServer.Management.Client.ObjectModel.Project;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;

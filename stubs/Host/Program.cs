@@ -6,8 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Newtonsoft.Json;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.C4R;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.UI;
 
@@ -16,7 +18,15 @@ namespace Stubs.Host
     public class Program
     {
         private readonly List<KeyValuePair<string, IExternalApplication>> m_addIns = new List<KeyValuePair<string, IExternalApplication>>();
-        private readonly UIControlledApplication m_application = new UIControlledApplication(new ControlledApplication());
+        private readonly Application m_session = new Application();
+        private readonly UIControlledApplication m_application;
+        private readonly UIApplication m_ui;
+
+        public Program()
+        {
+            m_application = new UIControlledApplication(m_session);
+            m_ui = new UIApplication(m_session);
+        }
 
         public static int Main(string[] args)
         {
@@ -34,7 +44,8 @@ namespace Stubs.Host
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message);
+                    Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message
+                        + (e.Message.Contains("PresentationFramework") ? " (no WPF window runs on this machine)" : ""));
                 }
             }
             host.Shutdown();
@@ -77,8 +88,16 @@ namespace Stubs.Host
                     Console.WriteLine("logged in: " + words[1]);
                     break;
                 case "logout":
-                    ManageSSO.LogOut();
-                    Console.WriteLine("logged out");
+                    Console.WriteLine(ManageSSO.LogOut() ? "logged out" : "logout refused");
+                    break;
+                case "open":
+                    Open(words[1]);
+                    break;
+                case "close":
+                    Close();
+                    break;
+                case "press":
+                    Press(words[1]);
                     break;
                 case "skyscraper":
                     RunSkyscraper(words);
@@ -86,6 +105,49 @@ namespace Stubs.Host
                 default:
                     Console.WriteLine("unknown command: " + words[0]);
                     break;
+            }
+        }
+
+        /// <summary>Opens a document described by a JSON file of its properties and makes it active.</summary>
+        private void Open(string path)
+        {
+            var document = new Document();
+            JsonConvert.PopulateObject(File.ReadAllText(path), document);
+            m_session.Documents.Add(document);
+            m_ui.ActiveUIDocument = new UIDocument(document);
+            Console.WriteLine("opened: " + document.Title);
+        }
+
+        private void Close()
+        {
+            if (m_ui.ActiveUIDocument == null)
+            {
+                Console.WriteLine("no document open");
+                return;
+            }
+            Document document = m_ui.ActiveUIDocument.Document;
+            m_session.Documents.Remove(document);
+            m_ui.ActiveUIDocument = m_session.Documents.Count == 0 ? null : new UIDocument(m_session.Documents.Last());
+            Console.WriteLine("closed: " + document.Title);
+        }
+
+        /// <summary>Presses a command: asks each binding whether it is enabled, then runs it.</summary>
+        private void Press(string commandName)
+        {
+            if (!UIControlledApplication.Bindings.TryGetValue(commandName, out List<AddInCommandBinding> bindings))
+            {
+                Console.WriteLine(commandName + ": no binding");
+                return;
+            }
+            foreach (AddInCommandBinding binding in bindings)
+            {
+                bool enabled = binding.RaiseCanExecute(m_ui);
+                Console.WriteLine(commandName + ": CanExecute " + enabled);
+                if (enabled)
+                {
+                    binding.RaiseExecuted(m_ui);
+                    Console.WriteLine(commandName + ": Executed");
+                }
             }
         }
 

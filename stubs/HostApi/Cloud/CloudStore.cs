@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Autodesk.Revit.DB.Collaborate;
+using Autodesk.RevitServer.Management.Client.ObjectModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -27,8 +29,22 @@ namespace Stubs.Cloud
         public bool Signed { get; set; }
     }
 
+    /// <summary>What a user may do in the cloud.</summary>
+    public class UserAccess
+    {
+        public bool Collaboration { get; set; }
+        public bool CloudModels { get; set; }
+    }
+
     public class CloudData
     {
+        /// <summary>Access by user name; a user not listed has none.</summary>
+        public Dictionary<string, UserAccess> Access { get; set; } = new Dictionary<string, UserAccess>();
+        /// <summary>The hubs with their projects, folders and model items.</summary>
+        public List<StoreHub> Hubs { get; set; } = new List<StoreHub>();
+        /// <summary>The collaboration projects with their models.</summary>
+        public List<Project> Projects { get; set; } = new List<Project>();
+
         /// <summary>Feature flags by namespace, then by feature name.</summary>
         public Dictionary<string, Dictionary<string, bool>> FeatureFlags { get; set; } = new Dictionary<string, Dictionary<string, bool>>();
         public List<PermissionUpdate> PermissionUpdates { get; set; } = new List<PermissionUpdate>();
@@ -40,6 +56,23 @@ namespace Stubs.Cloud
 
     public static class CloudStore
     {
+        /// <summary>The signed-in user's access, or none.</summary>
+        public static UserAccess AccessOfUser(CloudData data)
+        {
+            string user = ManageSSO.getLoginUserId();
+            return user != null && data.Access.TryGetValue(user, out UserAccess access) ? access : new UserAccess();
+        }
+
+        public static Project FindProject(CloudData data, Guid projectId)
+        {
+            return data.Projects.Find(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
+        }
+
+        public static Model FindModel(CloudData data, Guid projectId, Guid modelId)
+        {
+            return FindProject(data, projectId).Models.Find(m => m.Id == modelId) ?? throw new KeyNotFoundException("No model " + modelId + " in project " + projectId + ".");
+        }
+
         private static readonly object s_gate = new object();
         private static CloudData s_memory;
 

@@ -114,6 +114,9 @@ namespace Autodesk.Revit.DB
 
         public ProjectInfo ProjectInformation { get; }
 
+        public string Title { get; set; } = "Project1";
+        public bool IsModelInCloud { get; set; }
+
         public IEnumerable<Element> Elements { get { return m_elements; } }
 
         /// <summary>Adds an element to the document and gives it the next id.</summary>

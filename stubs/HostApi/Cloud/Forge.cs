@@ -1,0 +1,192 @@
+// Stand-in for the outside hub/project/folder client library and the host's cloud resource
+// manager: hubs, their projects, folders and model items, answered from the cloud store.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.C4R.Client.Forge.Model.Generic;
+using Stubs.Cloud;
+
+namespace Autodesk.C4R.Client.Forge.Model.Generic
+{
+    public class Hub
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Region { get; set; } = "US";
+    }
+
+    public class Project
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string RootFolderUrn { get; set; }
+        /// <summary>The collaboration project that holds this project's models.</summary>
+        public Guid Guid { get; set; }
+        /// <summary>The project's web page.</summary>
+        public string WebView { get; set; }
+    }
+
+    public class Folder
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+        public int ObjectCount { get; set; }
+        public string CreateUserId { get; set; }
+        public string LastModifiedUserId { get; set; }
+        public DateTime LastModifiedTime { get; set; }
+        public DateTime CreateTime { get; set; }
+    }
+
+    public class ItemVersion
+    {
+        public string Name { get; set; }
+    }
+
+    public class Item
+    {
+        public string Id { get; set; }
+        public string DisplayName { get; set; }
+        public string ExtensionType { get; set; }
+        public ItemVersion TipVersion { get; set; }
+    }
+
+    public class C4RModelItem : Item
+    {
+        public C4RModelItem() { ExtensionType = "items:autodesk.bim360:C4RModel"; }
+        public Guid ProjectGuid { get; set; }
+        public Guid ModelGuid { get; set; }
+        /// <summary>"multiuser" or "singleuser".</summary>
+        public string ModelType { get; set; } = "multiuser";
+        public string LineageUrn { get; set; }
+    }
+
+    public enum FolderContentsType { Folder, File }
+
+    public class FolderContents
+    {
+        public FolderContentsType Type { get; set; }
+        public Folder Folder { get; set; }
+        public C4RModelItem Item { get; set; }
+    }
+
+    public class Urn
+    {
+        private readonly string m_value;
+
+        private Urn(string value) { m_value = value; }
+
+        public static Urn FromString(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+            {
+                throw new ArgumentException("An empty URN.");
+            }
+            return new Urn(value);
+        }
+
+        public override string ToString() { return m_value; }
+    }
+}
+
+namespace Stubs.Cloud
+{
+    public class StoreHub : Hub
+    {
+        /// <summary>A team hub has one top folder per project.</summary>
+        public bool IsTeam { get; set; }
+        public List<StoreProject> Projects { get; set; } = new List<StoreProject>();
+    }
+
+    public class StoreProject : Project
+    {
+        public List<StoreFolder> Folders { get; set; } = new List<StoreFolder>();
+    }
+
+    public class StoreFolder : Folder
+    {
+        public List<StoreFolder> Folders { get; set; } = new List<StoreFolder>();
+        public List<C4RModelItem> Items { get; set; } = new List<C4RModelItem>();
+    }
+}
+
+namespace Autodesk.Revit.DB.Collaborate
+{
+    public class CloudResourceManager
+    {
+        private static readonly CloudResourceManager s_instance = new CloudResourceManager();
+
+        public static CloudResourceManager GetInstance() { return s_instance; }
+
+        public List<Hub> GetHubs(string region = null)
+        {
+            return CloudStore.Use(data => data.Hubs.Where(h => region == null || h.Region == region).Cast<Hub>().ToList());
+        }
+
+        public bool IsTeamHub(string hubId) { return CloudStore.Use(data => FindHub(data, hubId).IsTeam); }
+
+        public List<Project> GetProjects(string hubId, string region = null)
+        {
+            return CloudStore.Use(data => FindHub(data, hubId).Projects.Cast<Project>().ToList());
+        }
+
+        public List<Folder> GetTopFolders(string hubId, string projectId)
+        {
+            return CloudStore.Use(data => FindProject(FindHub(data, hubId), projectId).Folders.Cast<Folder>().ToList());
+        }
+
+        public List<Folder> GetFolders(string projectId, Urn folderUrn)
+        {
+            return GetFolders(GetFolderContents(projectId, folderUrn, false), false);
+        }
+
+        /// <summary>A folder's subfolders and model items.</summary>
+        public List<FolderContents> GetFolderContents(string projectId, Urn folderUrn, bool includeHidden)
+        {
+            return CloudStore.Use(data =>
+            {
+                StoreFolder folder = FindFolder(data, projectId, folderUrn.ToString());
+                return folder.Folders.Select(f => new FolderContents { Type = FolderContentsType.Folder, Folder = f })
+                    .Concat(folder.Items.Select(i => new FolderContents { Type = FolderContentsType.File, Item = i })).ToList();
+            });
+        }
+
+        public List<Folder> GetFolders(List<FolderContents> contents, bool sorted)
+        {
+            var folders = contents.Where(c => c.Type == FolderContentsType.Folder).Select(c => c.Folder);
+            return (sorted ? folders.OrderBy(f => f.Name) : folders).ToList();
+        }
+
+        public List<Item> GetItems(List<FolderContents> contents, bool sorted)
+        {
+            var items = contents.Where(c => c.Type == FolderContentsType.File).Select(c => (Item)c.Item);
+            return (sorted ? items.OrderBy(i => i.DisplayName) : items).ToList();
+        }
+
+        private static StoreHub FindHub(CloudData data, string hubId)
+        {
+            return data.Hubs.Find(h => h.Id == hubId) ?? throw new KeyNotFoundException("No hub " + hubId + ".");
+        }
+
+        private static StoreProject FindProject(StoreHub hub, string projectId)
+        {
+            return hub.Projects.Find(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
+        }
+
+        private static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
+        {
+            var project = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
+            var folders = new Stack<StoreFolder>(project.Folders);
+            while (folders.Count > 0)
+            {
+                StoreFolder folder = folders.Pop();
+                if (folder.Id == folderUrn)
+                {
+                    return folder;
+                }
+                folder.Folders.ForEach(folders.Push);
+            }
+            throw new KeyNotFoundException("No folder " + folderUrn + ".");
+        }
+    }
+}
