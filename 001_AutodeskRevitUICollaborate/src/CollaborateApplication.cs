@@ -10,6 +10,10 @@ using System.Diagnostics;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.DB.Events;
 using System.Windows;
+using Autodesk.Gateway.Client.Notification.Requests;
+using Autodesk.Revit.CloudWorksharing.DocumentManagement;
+using Autodesk.Revit.CloudWorksharing.Shared;
+using Autodesk.Revit.UI.Collaborate.WorksharingActivities;
 
 namespace Autodesk.Revit.UI.Collaborate
 {
@@ -362,6 +366,22 @@ namespace Autodesk.Revit.UI.Collaborate
       /// <summary>
       /// Capture the main window so that our dialogs can be parented to Revit.
       /// </summary>
+      /// <summary>
+      /// Sets up the "who is syncing" indicator with the host's document-eventing factory and
+      /// channel configuration. A user already signed in gets the eventing at once; later sign-ins
+      /// reach the indicator as a login observer.
+      /// </summary>
+      public void SetupNotification(UIApplication app)
+      {
+         IDocumentEventingProvidersFactory factory = CloudWorksharingServices.DocumentEventingProvidersFactory;
+         GetChannelConfigurationResponse config = CloudWorksharingServices.GetChannelConfiguration();
+         WorksharingActivityIndicator.Init(app, factory, config);
+         if (ManageSSO.isLoginValid())
+         {
+            factory.InitializeSyncWithCentralEventing_Temp(config, ManageSSO.getLoginUserId(), ManageSSO.getLoginUserName());
+         }
+      }
+
       private IntPtr GetRevitMainWindowHandle()
       {
          // This starts as IntPtr.Zero. It stays zero when the process has no main window, and

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.UI.Collaborate {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class CollaborateUIRes {
+    internal partial class CollaborateUIRes {
         
         private static global::System.Resources.ResourceManager resourceMan;
         

@@ -6,70 +6,7 @@ namespace Autodesk.Revit.UI.Collaborate {
     // class via a tool like ResGen or Visual Studio.
     // To add or remove a member, edit your .ResX file then rerun ResGen
     // with the /str option, or rebuild your VS project.
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class CollaborateUIRes {
-        
-        private static global::System.Resources.ResourceManager resourceMan;
-        
-        private static global::System.Globalization.CultureInfo resourceCulture;
-        
-        [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
-        internal CollaborateUIRes() {
-        }
-        
-        /// <summary>
-        ///   Returns the cached ResourceManager instance used by this class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Resources.ResourceManager ResourceManager {
-            get {
-                if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Autodesk.Revit.UI.Collaborate.CollaborateUIRes", typeof(CollaborateUIRes).Assembly);
-                    resourceMan = temp;
-                }
-                return resourceMan;
-            }
-        }
-        
-        /// <summary>
-        ///   Overrides the current thread's CurrentUICulture property for all
-        ///   resource lookups using this strongly typed resource class.
-        /// </summary>
-        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture {
-            get {
-                return resourceCulture;
-            }
-            set {
-                resourceCulture = value;
-            }
-        }
-        
-        internal static string A360ErrorMessage {
-            get {
-                return ResourceManager.GetString("A360ErrorMessage", resourceCulture);
-            }
-        }
-        
-        internal static string A360ErrorTitle {
-            get {
-                return ResourceManager.GetString("A360ErrorTitle", resourceCulture);
-            }
-        }
-        
-        internal static string A360NotAuthorizedMessage {
-            get {
-                return ResourceManager.GetString("A360NotAuthorizedMessage", resourceCulture);
-            }
-        }
-        
-        internal static string A360NotAuthorizedTitle {
-            get {
-                return ResourceManager.GetString("A360NotAuthorizedTitle", resourceCulture);
-            }
-        }
+    internal partial class CollaborateUIRes {
         
         internal static string A360ProjectHelpResourceId {
             get {
@@ -221,18 +158,6 @@ namespace Autodesk.Revit.UI.Collaborate {
             }
         }
         
-        internal static string CollaborationFailedMessage {
-            get {
-                return ResourceManager.GetString("CollaborationFailedMessage", resourceCulture);
-            }
-        }
-        
-        internal static string CollaborationFailedTitle {
-            get {
-                return ResourceManager.GetString("CollaborationFailedTitle", resourceCulture);
-            }
-        }
-        
         internal static string CouldNotCreateProjectMessage {
             get {
                 return ResourceManager.GetString("CouldNotCreateProjectMessage", resourceCulture);
@@ -299,24 +224,6 @@ namespace Autodesk.Revit.UI.Collaborate {
             }
         }
         
-        internal static string Http401Unauthorized {
-            get {
-                return ResourceManager.GetString("Http401Unauthorized", resourceCulture);
-            }
-        }
-        
-        internal static string Http403Forbidden {
-            get {
-                return ResourceManager.GetString("Http403Forbidden", resourceCulture);
-            }
-        }
-        
-        internal static string Http503ServiceUnavailable {
-            get {
-                return ResourceManager.GetString("Http503ServiceUnavailable", resourceCulture);
-            }
-        }
-        
         internal static string InstallUpdate {
             get {
                 return ResourceManager.GetString("InstallUpdate", resourceCulture);
@@ -326,24 +233,6 @@ namespace Autodesk.Revit.UI.Collaborate {
         internal static string InstallUpdateSuggestion {
             get {
                 return ResourceManager.GetString("InstallUpdateSuggestion", resourceCulture);
-            }
-        }
-        
-        internal static string InvalidLinkTitle {
-            get {
-                return ResourceManager.GetString("InvalidLinkTitle", resourceCulture);
-            }
-        }
-        
-        internal static string InvalidLinkToA360ProjectContent {
-            get {
-                return ResourceManager.GetString("InvalidLinkToA360ProjectContent", resourceCulture);
-            }
-        }
-        
-        internal static string InvalidLinkToA360ProjectInstruction {
-            get {
-                return ResourceManager.GetString("InvalidLinkToA360ProjectInstruction", resourceCulture);
             }
         }
         
@@ -440,36 +329,6 @@ namespace Autodesk.Revit.UI.Collaborate {
         internal static string NoA360ConnectionTitle {
             get {
                 return ResourceManager.GetString("NoA360ConnectionTitle", resourceCulture);
-            }
-        }
-        
-        internal static string NoA360ProjectAccessMessage {
-            get {
-                return ResourceManager.GetString("NoA360ProjectAccessMessage", resourceCulture);
-            }
-        }
-        
-        internal static string NoA360ProjectAccessMessageContent {
-            get {
-                return ResourceManager.GetString("NoA360ProjectAccessMessageContent", resourceCulture);
-            }
-        }
-        
-        internal static string NoA360ProjectAccessTitle {
-            get {
-                return ResourceManager.GetString("NoA360ProjectAccessTitle", resourceCulture);
-            }
-        }
-        
-        internal static string NoConnection {
-            get {
-                return ResourceManager.GetString("NoConnection", resourceCulture);
-            }
-        }
-        
-        internal static string NoInternetConnection {
-            get {
-                return ResourceManager.GetString("NoInternetConnection", resourceCulture);
             }
         }
         
@@ -629,9 +488,51 @@ namespace Autodesk.Revit.UI.Collaborate {
             }
         }
         
-        internal static string YouMustConnect {
+        internal static string Browse {
             get {
-                return ResourceManager.GetString("YouMustConnect", resourceCulture);
+                return ResourceManager.GetString("Browse", resourceCulture);
+            }
+        }
+        
+        internal static string CollaborateOnA360WindowTitle {
+            get {
+                return ResourceManager.GetString("CollaborateOnA360WindowTitle", resourceCulture);
+            }
+        }
+        
+        internal static string CollaborateUsingCloudWorksharing {
+            get {
+                return ResourceManager.GetString("CollaborateUsingCloudWorksharing", resourceCulture);
+            }
+        }
+        
+        internal static string CollaborationNoPermissionToSaveToFolder {
+            get {
+                return ResourceManager.GetString("CollaborationNoPermissionToSaveToFolder", resourceCulture);
+            }
+        }
+        
+        internal static string CollaborationUnableToSaveTitle {
+            get {
+                return ResourceManager.GetString("CollaborationUnableToSaveTitle", resourceCulture);
+            }
+        }
+        
+        internal static string ModelNameDuplicatedInFolderMessage {
+            get {
+                return ResourceManager.GetString("ModelNameDuplicatedInFolderMessage", resourceCulture);
+            }
+        }
+        
+        internal static string ModuleUploadedYouCanNowCollab {
+            get {
+                return ResourceManager.GetString("ModuleUploadedYouCanNowCollab", resourceCulture);
+            }
+        }
+        
+        internal static string TroubleShootingHelpResourceId {
+            get {
+                return ResourceManager.GetString("TroubleShootingHelpResourceId", resourceCulture);
             }
         }
     }

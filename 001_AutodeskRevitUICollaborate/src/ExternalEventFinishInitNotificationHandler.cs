@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.CloudWorksharing.DocumentManagement;
 using static Autodesk.Revit.UI.Collaborate.Utils.ExceptionUtils;
 using Autodesk.Revit.SSONET;
-using Autodesk.Revit.UI.Collaborate.Log;
 using System.Reflection.Emit;
 using Autodesk.Revit.CloudWorksharing.Shared;
 

@@ -7,7 +7,7 @@ namespace Autodesk.Revit.UI.Collaborate
     /// Orders the project list: the select hint comes first, the create-project entry comes last,
     /// and everything else is sorted by project name.
     /// </summary>
-    public class ProjectViewModelNameComparer : IComparer<User.ProjectViewModel>
+    public partial class ProjectViewModelNameComparer : IComparer<User.ProjectViewModel>
     {
         private DB.Collaborate.ProjectNameComparer _projectNameComparer;
         public ProjectViewModelNameComparer()
@@ -40,15 +40,15 @@ namespace Autodesk.Revit.UI.Collaborate
                     return bLessThanA;
                 }
 
-                if (a.IsCreateProjectPlaceholder && b.IsCreateProjectPlaceholder)
+                if (a.IsCreatePlaceholder && b.IsCreatePlaceholder)
                 {
                     return 0;
                 }
-                if (a.IsCreateProjectPlaceholder)
+                if (a.IsCreatePlaceholder)
                 {
                     return bLessThanA;
                 }
-                if (b.IsCreateProjectPlaceholder)
+                if (b.IsCreatePlaceholder)
                 {
                     return bGreaterOrEqualToA;
                 }

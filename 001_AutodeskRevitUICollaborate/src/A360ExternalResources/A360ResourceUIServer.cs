@@ -7,7 +7,6 @@ using System.Windows;
 using Autodesk.Revit.DB.ExternalService;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.UI.Collaborate.Utils;
-using Autodesk.Revit.UI.Collaborate.Log;
 
 
 namespace A360ExternalResources

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Interface;
 using Autodesk.Revit.UI.Collaborate.Utils;
@@ -18,22 +17,12 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
     /// name, repeats until the name passes validation, then hands the upload to the progress
     /// window.
     /// </summary>
-    class EnableCloudCollaborationCommand : System.Windows.Input.ICommand
+    partial class EnableCloudCollaborationCommand : System.Windows.Input.ICommand
     {
-        private readonly Autodesk.Revit.UI.UIApplication _revitUIApplication;
-
         public EnableCloudCollaborationCommand(Autodesk.Revit.UI.UIApplication app)
         {
             _revitUIApplication = app;
         }
-
-        public bool CanExecute(object parameter)
-        {
-            return _revitUIApplication != null
-                   && CollaborateUtils.CanEnableCloudCollaboration(_revitUIApplication.ActiveUIDocument.Document);
-        }
-
-        public event EventHandler CanExecuteChanged;
 
         public void Execute(object parameter)
         {
@@ -47,7 +36,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
             // Without the entitlement the user gets a message and no dialog is opened.
             if (!EntitlementUtils.HasSkyscraperEntitlement())
             {
-                TaskDialogUtils.showTaskDialog(Properties.CollaborateUIRes.CollaborateNoRevit360Access, Properties.CollaborateUIRes.CollaborateCannotUseA360);
+                TaskDialogUtils.showTaskDialog(CollaborateUIRes.CollaborateNoRevit360Access, CollaborateUIRes.CollaborateCannotUseA360, "", TaskDialogCommonButtons.Ok, TaskDialogResult.Ok);
                 return;
             }
 
@@ -203,7 +192,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 
             if (!CollaborateUtils.IsValidModelName(modelName))
             {
-                TaskDialogUtils.showTaskDialog(Properties.CollaborateUIRes.InvalidModelNameTitle, Properties.CollaborateUIRes.InvalidModelNameInstruction, Properties.CollaborateUIRes.InvalidModelNameContent);
+                TaskDialogUtils.showTaskDialog(CollaborateUIRes.InvalidModelNameTitle, CollaborateUIRes.InvalidModelNameInstruction, CollaborateUIRes.InvalidModelNameContent, TaskDialogCommonButtons.Ok, TaskDialogResult.Ok);
                 return false;
             }
 
@@ -293,23 +282,15 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 
         void ShowDuplicateModelNameInFolderError()
         {
-            TaskDialogUtils.showTaskDialog(Properties.CollaborateUIRes.ModelNameDuplicatedTitle, Properties.CollaborateUIRes.ModelNameDuplicatedInFolderMessage);
+            TaskDialogUtils.showTaskDialog(CollaborateUIRes.ModelNameDuplicatedTitle, CollaborateUIRes.ModelNameDuplicatedInFolderMessage, "", TaskDialogCommonButtons.Ok, TaskDialogResult.Ok);
         }
 
         void ShowDuplicateModelNameInProjectError(string projectName)
         {
             // The project name is passed as format argument 0.
-            string message = String.Format(Properties.CollaborateUIRes.ModelNameDuplicatedMessage, projectName);
+            string message = String.Format(CollaborateUIRes.ModelNameDuplicatedMessage, projectName);
 
-            TaskDialogUtils.showTaskDialog(Properties.CollaborateUIRes.ModelNameDuplicatedTitle, message);
-        }
-
-        public void RaiseCanExecuteChanged()
-        {
-            if (CanExecuteChanged != null)
-            {
-                CanExecuteChanged(this, EventArgs.Empty);
-            }
+            TaskDialogUtils.showTaskDialog(CollaborateUIRes.ModelNameDuplicatedTitle, message, "", TaskDialogCommonButtons.Ok, TaskDialogResult.Ok);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
     /// <summary>
     /// Turns on server-based collaboration for the active model with no further prompts.
     /// </summary>
-    class EnableEnterpriseCollaborationCommand : ICommand
+    partial class EnableEnterpriseCollaborationCommand : ICommand
     {
         private UIApplication _revitUIApplication = null;
         public EnableEnterpriseCollaborationCommand(UIApplication app)

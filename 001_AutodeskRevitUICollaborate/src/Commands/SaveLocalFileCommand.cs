@@ -13,7 +13,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 	/// saved goes through Save As. A modified model is synchronized if it is central and saved
 	/// otherwise.
 	/// </summary>
-	public class SaveLocalFileCommand : ICommand
+	public partial class SaveLocalFileCommand : ICommand
 	{
 		private UIApplication _revitUIApplication;
 		public SaveLocalFileCommand(UIApplication revitUIApplication)
@@ -126,23 +126,6 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 			{
 				h(this, EventArgs.Empty);
 			}
-		}
-
-		private static bool showModelNotSavedDialog()
-		{
-			UI.TaskDialog dlg = new UI.TaskDialog(CollaborateUIRes.ModelNotSavedTitle);
-			dlg.MainInstruction = CollaborateUIRes.ModelNotSavedMessage;
-			dlg.MainContent = "";
-			dlg.AddCommandLink(UI.TaskDialogCommandLinkId.CommandLink1, CollaborateUIRes.SaveModelAndContinue);
-			dlg.AddCommandLink(UI.TaskDialogCommandLinkId.CommandLink2, CollaborateUIRes.DontSaveModelAndCancel);
-			UI.TaskDialogResult result = dlg.Show();
-
-			// Only the "save and continue" link returns true. Closing the dialog counts as cancel.
-			if ((int)UI.TaskDialogResult.CommandLink1 == (int)result)
-			{
-				return true;
-			}
-			return false;
 		}
 
 		private static void showModelCannotBeSaved(Autodesk.Revit.Exceptions.ApplicationException e)

@@ -12,7 +12,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
     /// Entry command. It saves the model first, then lets the user pick cloud or server-based
     /// collaboration and runs the matching command.
     /// </summary>
-    public class ShowCollaborateCommand : ICommand
+    public partial class ShowCollaborateCommand : ICommand
     {
         private UIApplication _revitUIApplication = null;
         private IntPtr _ownerWindowHandle;

@@ -13,7 +13,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands {
     /// Shows the create-project dialog. On success it creates the cloud project and exposes it
     /// through NewCloudProject.
     /// </summary>
-    class ShowCreateCloudProjectCommand : ICommand
+    partial class ShowCreateCloudProjectCommand : ICommand
     {
         private UIApplication _revitUIApplication = null;
         public ShowCreateCloudProjectCommand(UIApplication app)

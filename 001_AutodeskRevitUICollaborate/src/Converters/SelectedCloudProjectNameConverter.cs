@@ -6,7 +6,7 @@ namespace Autodesk.Revit.UI.Collaborate.Converters
     /// <summary>
     /// One-way converter that shows the name of the selected project.
     /// </summary>
-    class SelectedCloudProjectNameConverter : IValueConverter
+    partial class SelectedCloudProjectNameConverter : IValueConverter
     {
         // Convert the selected project view model into its project name
         public object Convert( object value, Type targetType, object parameter, System.Globalization.CultureInfo culture )

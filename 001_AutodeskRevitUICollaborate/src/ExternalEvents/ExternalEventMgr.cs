@@ -10,7 +10,7 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
     /// Holds one host external event per task type, with its handler and the last parameters passed
     /// to it. Deferred work then runs when the host calls the handler.
     /// </summary>
-    public class ExternalEventMgr
+    public partial class ExternalEventMgr
     {
         private Dictionary<ExternalEventTaskType, ExternalEvent> m_events;
         private Dictionary<ExternalEventTaskType, IExternalEventHandler> m_eventHandlers;
@@ -115,28 +115,5 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
 
         }
 
-        public static LogItem externalEventLogItem = DiagnosticServices.GetNewDiagnosticItem();
    }
-
-    /// <summary>
-    /// Plain holder for a parameter array. The array reference is stored as given.
-    /// </summary>
-    public class ExternalEventParameters
-    {
-        protected Object[] m_params;
-        public ExternalEventParameters()
-        {
-            m_params = null;
-        }
-
-        public void SetParameters(Object[] parameters)
-        {
-            m_params = parameters;
-        }
-
-        public Object[] GetParameters()
-        {
-            return m_params;
-        }
-    }
 }

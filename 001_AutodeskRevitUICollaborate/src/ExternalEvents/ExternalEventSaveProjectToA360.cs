@@ -8,12 +8,9 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB.Collaborate.Interface;
 using Autodesk.Revit.UI.Collaborate.Views;
 using Autodesk.Revit.DB.Events;
-using Autodesk.Revit.UI.Collaborate.Messaging;
 using System.IO;
 using Autodesk.Bcg.Diagnostics;
-using Autodesk.C4R.Client.Diagnostics;
 using Autodesk.Bcg;
-using Autodesk.Bcg.Analytics;
 
 namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
 {

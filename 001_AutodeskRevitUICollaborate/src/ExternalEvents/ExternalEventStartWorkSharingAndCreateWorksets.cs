@@ -7,7 +7,6 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB.Collaborate.Interface;
 using System.IO;
 using Autodesk.Bcg;
-using Autodesk.C4R.Client.Diagnostics;
 using Autodesk.Bcg.Diagnostics;
 using Autodesk.Revit.UI.Collaborate.Views;
 

@@ -16,6 +16,7 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
         /// Member order fixes the values 0 and 1; reordering changes any stored or compared number.
         /// </summary>
         StartWorksharingAndCreateWorksets,
-        SaveProjectToA360
+        SaveProjectToA360,
+        SaveProjectToLocalCache
     }
 }

@@ -8,16 +8,6 @@ using Newtonsoft.Json;
 
 namespace Autodesk.Revit.UI.Collaborate.Notification
 {
-    /// <summary>
-    /// Enumeration representing notification exceptions.
-    /// </summary>
-    public enum NotificationErrors 
-    { 
-        None,
-        NetworkIssue,
-        ChannelExpired
-    }
-
     internal class NotificationProxy : IDisposable
     {
         /// <summary>
@@ -425,17 +415,6 @@ namespace Autodesk.Revit.UI.Collaborate.Notification
             // Origin and timing have usable defaults, but without both keys no connection can be
             // made.
             return !string.IsNullOrEmpty(mNotificationSubscribeKey) && !string.IsNullOrEmpty(mNotificationCipherKey);
-        }
-    }
-
-    internal class UserState
-    {
-        public string Uuid { get; }
-        public Dictionary<string, object> State { get; }
-        public UserState(string uuid, Dictionary<string, object> state)
-        {
-            Uuid = uuid;
-            State = state;
         }
     }
 }

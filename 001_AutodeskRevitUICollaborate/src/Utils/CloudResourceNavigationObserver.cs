@@ -1,5 +1,4 @@
 using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Services;
 using Autodesk.Revit.DB.Events;

@@ -1,6 +1,5 @@
 using System;
 using Autodesk.Revit.UI.Collaborate.Utils;
-using Microsoft.Practices.Unity;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Interface;
 

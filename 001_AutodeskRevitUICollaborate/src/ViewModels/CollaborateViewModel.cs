@@ -1,4 +1,3 @@
-using Microsoft.Practices.Unity;
 using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Collaborate.Utils;

@@ -14,9 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate.Interface;
-using Autodesk.Revit.DB.Collaborate.Manager.Exceptions;
 
 namespace Autodesk.Revit.UI.Collaborate.ViewModels
 {

@@ -7,8 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Manager;
 using Autodesk.Revit.DB.Collaborate.Manager.Interface;
-using Autodesk.Revit.DB.Collaborate.Manager.Exceptions;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate.Interface;
 
 namespace Autodesk.Revit.UI.Collaborate.ViewModels

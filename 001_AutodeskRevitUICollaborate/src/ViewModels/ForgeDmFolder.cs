@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate;
 
 namespace Autodesk.Revit.UI.Collaborate.ViewModels

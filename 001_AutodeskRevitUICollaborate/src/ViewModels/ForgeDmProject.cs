@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Extensions;
 using Autodesk.Revit.DB.Collaborate;
 
 namespace Autodesk.Revit.UI.Collaborate.ViewModels

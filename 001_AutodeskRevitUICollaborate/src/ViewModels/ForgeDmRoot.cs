@@ -1,5 +1,4 @@
 using Autodesk.C4R.Client.Forge.Model.Generic;
-using Autodesk.Revit.Collaboration;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
 using System;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using Autodesk.Extensions;
 
 using Autodesk.Revit.WPFFramework;
 using Autodesk.Revit.UI;
@@ -19,7 +18,6 @@ using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Interface;
 using Autodesk.Revit.DB.Collaborate.Manager;
 using Autodesk.Revit.DB.Collaborate.Manager.Interface;
-using Autodesk.Revit.DB.Collaborate.Manager.Exceptions;
 using Autodesk.C4R.Client.Forge.Model.Generic;
 
 namespace Autodesk.Revit.UI.Collaborate.ViewModels

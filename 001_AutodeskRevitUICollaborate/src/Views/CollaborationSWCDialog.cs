@@ -646,6 +646,11 @@ namespace Autodesk.Revit.UI.Collaborate.Views
             return String.Format("{0:0.0}{1}", num, unit);
         }
 
+        private void OnHelpClick(object sender, RoutedEventArgs e)
+        {
+            e.Handled = this.OnContextHelp();
+        }
+
         protected override bool OnContextHelp()
         {
             ContextualHelp contextualHelp = null;

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.Windows;
 
 namespace Autodesk.Revit.UI.Collaborate.Views;
 

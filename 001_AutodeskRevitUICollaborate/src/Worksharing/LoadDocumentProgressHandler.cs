@@ -1,7 +1,6 @@
 using System;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.ApplicationServices;
-using Autodesk.Revit.DB.WorksharingCloud;
 using Autodesk.Revit.UI.Collaborate.Worksharing;
 using DB = Autodesk.Revit.DB;
 namespace Autodesk.Revit.UI.Collaborate.Worksharing

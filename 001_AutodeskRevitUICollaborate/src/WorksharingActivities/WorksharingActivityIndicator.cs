@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Gateway.Client.Notification.Requests;
 using Autodesk.Revit.C4R;
-using Autodesk.Revit.CloudConfiguration.Abstractions;
 using Autodesk.Revit.CloudWorksharing.DocumentManagement;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
@@ -142,6 +141,16 @@ public class WorksharingActivityIndicator : IDisposable, IAdWebServicesObserver
 
             UpdateUI(modelUrn, syncingUsernames);
         });
+    }
+
+    /// <summary>
+    /// Takes the sync state of a push-notification message: a completed sync as synchronized, a
+    /// started or running one as synchronizing.
+    /// </summary>
+    public void UpdateModelSyncState(string modelUrn, Messages.ModelSyncState state, List<string> syncingUsernames = null)
+    {
+        UpdateModelSyncState(modelUrn, state == Messages.ModelSyncState.SYNC_COMPLETE ? ModelSyncState.SynchronizedWithCentral : ModelSyncState.SynchronizingWithCentral,
+            syncingUsernames ?? new List<string>());
     }
 
     public void ReportChannelExpired(string modelUrn)

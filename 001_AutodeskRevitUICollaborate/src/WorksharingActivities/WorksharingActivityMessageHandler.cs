@@ -41,7 +41,7 @@ namespace Autodesk.Revit.UI.Collaborate.WorksharingActivities
                 return;
 			}
 			
-            if (message.Error != NotificationErrors.NoError)
+            if (message.Error != NotificationErrors.None)
             {
                 CollaborateUtils.JournalCollaborationStatus("WAMH", string.Format("{0} is not supported", message.Error));
                 return;

@@ -45,7 +45,7 @@ namespace Autodesk.Revit.UI.Collaborate.WorksharingActivities
                 // After reporting the expired channel, no message content is processed.
                 return;
             }
-            else if (message.Error != NotificationErrors.NoError)
+            else if (message.Error != NotificationErrors.None)
             {
                 /// there is other underly communication issue. 
                 CollaborateUtils.JournalCollaborationStatus("WAMH", $"{message.Error} is not supported");

@@ -135,6 +135,8 @@ namespace Autodesk.Bcg
     public class ApplicationContext
     {
         public IUnityContainer Container { get; } = new UnityContainer();
+
+        public Autodesk.Bcg.Diagnostics.LogItem GetNewLogItem() { return new Autodesk.Bcg.Diagnostics.LogItem(); }
     }
 
     public class ApplicationRegistry
@@ -149,5 +151,62 @@ namespace Autodesk.Bcg
     {
         public static ApplicationContext Context { get; } = new ApplicationContext();
         public static ApplicationRegistry Instance { get; } = new ApplicationRegistry();
+    }
+}
+
+namespace Autodesk.Bcg.Diagnostics
+{
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Linq;
+    using Autodesk.Revit.C4R;
+
+    /// <summary>
+    /// An analytics record: its properties are sent through the client registered with the host's
+    /// Skyscraper registry when it is logged.
+    /// </summary>
+    public class LogItem
+    {
+        private readonly Dictionary<string, object> m_properties = new Dictionary<string, object>();
+        private readonly List<string> m_facets = new List<string>();
+
+        public T GetProperty<T>(string name) { return m_properties.TryGetValue(name, out object value) ? (T)value : default(T); }
+        public void SetProperty(string name, object value) { m_properties[name] = value; }
+
+        public void SetContextCall(string call, bool overwrite = true) { SetProperty("context_call", call); }
+        public void SetContextJob(string job, bool overwrite = true) { SetProperty("context_job", job); }
+        public void SetApiCategory(string category, bool overwrite = true) { SetProperty("api_category", category); }
+        public void SetStatus(string status, bool overwrite = true) { SetProperty("status", status); }
+        public void SetModelGuid(string modelGuid) { SetProperty("model_guid", modelGuid); }
+        public void SetProjectGuid(string projectGuid) { SetProperty("project_guid", projectGuid); }
+        public void SetCorrelationId(string correlationId) { SetProperty("skybase_correlation_id", correlationId); }
+        public void SetNumberOfCollaborators(int count) { SetProperty("number_of_collaborators", count); }
+        public void SetNumberOfElements(int count) { SetProperty("number_of_elements", count); }
+        public void SetModelSize(long size) { SetProperty("model_size", size); }
+        public void AddIncludedFacet(string facet) { if (!m_facets.Contains(facet)) { m_facets.Add(facet); } }
+
+        public void LogAnalytics()
+        {
+            var properties = m_properties.ToDictionary(p => p.Key, p => Convert.ToString(p.Value));
+            if (m_facets.Count > 0)
+            {
+                properties["facets"] = string.Join(",", m_facets);
+            }
+            Skyscraper.Client?.LogAnalyticsRequest(properties);
+        }
+    }
+
+    /// <summary>Times a step of a log item; Record stores the elapsed milliseconds under a name.</summary>
+    public class LogTimer : IDisposable
+    {
+        private readonly LogItem m_item;
+        private readonly Stopwatch m_watch = new Stopwatch();
+
+        public LogTimer(LogItem item) { m_item = item; }
+
+        public void Start() { m_watch.Start(); }
+        public void Stop() { m_watch.Stop(); }
+        public void Record(string name = "elapsed_ms") { m_item.SetProperty(name, m_watch.ElapsedMilliseconds); }
+        public void Dispose() { m_watch.Stop(); }
     }
 }

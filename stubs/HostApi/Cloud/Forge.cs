@@ -59,6 +59,8 @@ namespace Autodesk.C4R.Client.Forge.Model.Generic
         /// <summary>"multiuser" or "singleuser".</summary>
         public string ModelType { get; set; } = "multiuser";
         public string LineageUrn { get; set; }
+        /// <summary>A copy of a model published from another model.</summary>
+        public bool IsCopy { get; set; }
     }
 
     public enum FolderContentsType { Folder, File }
@@ -105,6 +107,8 @@ namespace Stubs.Cloud
 
     public class StoreFolder : Folder
     {
+        /// <summary>The permissions by user, such as "read" and "create".</summary>
+        public Dictionary<string, List<string>> Permissions { get; set; } = new Dictionary<string, List<string>>();
         public List<StoreFolder> Folders { get; set; } = new List<StoreFolder>();
         public List<C4RModelItem> Items { get; set; } = new List<C4RModelItem>();
     }
@@ -112,7 +116,7 @@ namespace Stubs.Cloud
 
 namespace Autodesk.Revit.DB.Collaborate
 {
-    public class CloudResourceManager
+    public partial class CloudResourceManager
     {
         private static readonly CloudResourceManager s_instance = new CloudResourceManager();
 
@@ -173,7 +177,7 @@ namespace Autodesk.Revit.DB.Collaborate
             return hub.Projects.Find(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
         }
 
-        private static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
+        internal static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
         {
             var project = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
             var folders = new Stack<StoreFolder>(project.Folders);

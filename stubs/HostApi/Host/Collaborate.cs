@@ -31,6 +31,20 @@ namespace Autodesk.Revit.DB.Collaborate
         }
     }
 
+    public enum UpdateStatus { NoUpdate, UpdateAvailable, UpdateRequired, InstallingUpdate }
+
+    /// <summary>
+    /// The host's add-in update check: the status comes from the setting UPDATE_STATUS (NoUpdate
+    /// by default); the host's update manager has shown its dialogs by then.
+    /// </summary>
+    public static class UpdateManager
+    {
+        public static UpdateStatus checkForUpdates()
+        {
+            return Enum.TryParse(Environment.GetEnvironmentVariable("UPDATE_STATUS"), out UpdateStatus status) ? status : UpdateStatus.NoUpdate;
+        }
+    }
+
     public static partial class CollaborateUtils
     {
         public static bool IsInitialized { get; private set; }

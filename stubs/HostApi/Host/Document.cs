@@ -115,7 +115,81 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation { get; }
 
         public string Title { get; set; } = "Project1";
+        /// <summary>Empty while the document was never saved.</summary>
+        public string PathName { get; set; } = "";
+        public bool IsModified { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsFamilyDocument { get; set; }
+        public bool IsWorkshared { get; set; }
+        public bool IsCentralModel { get; set; }
+        public bool IsLocalModel { get; set; }
         public bool IsModelInCloud { get; set; }
+        public Guid CloudModelGUID { get; set; }
+        public Guid WorksharingCentralGUID { get; set; }
+        public Guid WorksharingProjectGUID { get; set; }
+        public string CloudModelUrn { get; set; } = "";
+        /// <summary>The host session the document is open in.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; }
+
+        public bool CanEnableWorksharing() { return !IsFamilyDocument && !IsReadOnly; }
+
+        public string GetCloudModelUrn()
+        {
+            if (!IsModelInCloud || string.IsNullOrEmpty(CloudModelUrn))
+            {
+                throw new Autodesk.Revit.Exceptions.RevitServerException("The document has no cloud model.");
+            }
+            return CloudModelUrn;
+        }
+
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(PathName))
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document was never saved.");
+            }
+            if (IsReadOnly)
+            {
+                throw new Autodesk.Revit.Exceptions.FileAccessException("The file is read-only.");
+            }
+            IsModified = false;
+            Console.WriteLine("saved: " + PathName);
+        }
+
+        public void SaveAs(string path)
+        {
+            PathName = path;
+            Title = System.IO.Path.GetFileNameWithoutExtension(path.Replace('\\', '/'));
+            IsModified = false;
+            Console.WriteLine("saved as: " + PathName);
+            Application?.Raise("DocumentSavedAs", Application, new Events.DocumentSavedAsEventArgs(this));
+        }
+
+        /// <summary>Saves the document as the local copy of a cloud model in the cloud cache.</summary>
+        public void SaveToCache(string modelName, Autodesk.Revit.DB.Collaborate.Interface.IProject project, Guid modelGuid)
+        {
+            if (!Autodesk.Revit.DB.Collaborate.ManageSSO.isLoginValid())
+            {
+                throw new Autodesk.Revit.Exceptions.RevitServerUnauthenticatedUserException("Nobody is logged in.");
+            }
+            PathName = System.IO.Path.Combine(Autodesk.Revit.DB.Collaborate.LocalCloudCache.getRootPath(), project.Id.ToString(), modelGuid + ".rvt");
+            IsLocalModel = true;
+            IsModified = false;
+            Console.WriteLine("saved to the cloud cache: " + modelName + " (" + project.Name + ")");
+        }
+
+        public void SynchronizeWithCentral(TransactWithCentralOptions transactOptions, SynchronizeWithCentralOptions options)
+        {
+            if (!IsWorkshared)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
+            }
+            Application?.Raise("DocumentSynchronizingWithCentral", Application, new Events.DocumentSynchronizingWithCentralEventArgs(this, options));
+            IsModified = false;
+            Console.WriteLine("synchronized with central: " + Title + (string.IsNullOrEmpty(options?.Comment) ? "" : " (" + options.Comment + ")"));
+            Application?.Raise("DocumentSynchronizedWithCentral", Application, new Events.DocumentSynchronizedWithCentralEventArgs(this, Events.RevitAPIEventStatus.Succeeded));
+        }
 
         public IEnumerable<Element> Elements { get { return m_elements; } }
 
@@ -128,6 +202,30 @@ namespace Autodesk.Revit.DB
             return element;
         }
     }
+
+    public class TransactWithCentralOptions { }
+
+    public class SynchronizeWithCentralOptions
+    {
+        public string Comment { get; set; }
+        /// <summary>True when this sync turns on cloud worksharing.</summary>
+        public bool EnableCloudWorksharing { get; set; }
+    }
+
+    public class ModelPath
+    {
+        public ModelPath(string path) { Path = path; }
+        public string Path { get; }
+        /// <summary>A cloud model's path starts with "cloud:" or "BIM 360://".</summary>
+        public bool CloudPath { get { return Path.StartsWith("cloud:", StringComparison.OrdinalIgnoreCase) || Path.StartsWith("BIM 360://", StringComparison.OrdinalIgnoreCase); } }
+    }
+
+    public static class ModelPathUtils
+    {
+        public static ModelPath ConvertUserVisiblePathToModelPath(string path) { return new ModelPath(path ?? ""); }
+    }
+
+    public class ExternalResourceLoadData { }
 
     public class FilteredElementCollector
     {

@@ -53,6 +53,9 @@ namespace Autodesk.Revit.DB.Collaborate
 
         public static string getLoginUserId() { return s_user; }
 
+        /// <summary>The signed-in user's display name: the user id here.</summary>
+        public static string getLoginUserName() { return s_user; }
+
         /// <summary>
         /// An OAuth-style header value: the user's token and a signature of the method code and URL.
         /// </summary>

@@ -33,6 +33,17 @@ namespace Autodesk.Revit.C4R
         {
             Client = null;
         }
+
+        /// <summary>Sends one analytics value under the facet through the registered client.</summary>
+        public static void AddAnalyticsData(string facet, string value)
+        {
+            Client?.LogAnalyticsRequest(new Dictionary<string, string> { { facet, value } });
+        }
+    }
+
+    public static class SkyscraperFacetConstants
+    {
+        public const string ConcurrentSync = "concurrent_sync";
     }
 
     public class RevitRpcStatusResponse
