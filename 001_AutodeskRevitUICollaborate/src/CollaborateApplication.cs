@@ -14,6 +14,7 @@ using Autodesk.Gateway.Client.Notification.Requests;
 using Autodesk.Revit.CloudWorksharing.DocumentManagement;
 using Autodesk.Revit.CloudWorksharing.Shared;
 using Autodesk.Revit.UI.Collaborate.WorksharingActivities;
+using Autodesk.Revit.UI.Collaborate.Worksharing;
 
 namespace Autodesk.Revit.UI.Collaborate
 {
@@ -58,8 +59,32 @@ namespace Autodesk.Revit.UI.Collaborate
          // add event handler
          revitApp.ViewActivated += new EventHandler<ViewActivatedEventArgs>(revitApp_ViewActivated);
 
+         // Observers of the host's open, sync and cloud browsing events; the notification set-up
+         // runs once the host is idle.
+         CloudResourceNavigationObserver.registerSingleton(revitApp);
+         RegisterProgressDialogs(revitApp);
+         ExternalEvent.Create(new ExternalEventFinishInitNotificationHandler { collabApp = this }).Raise();
+
          // Register commands with Revit, ensuring their UI will update when necessary
          return RegisterRevitCommandHandlers(revitApp);
+      }
+
+      /// <summary>
+      /// The open and sync-with-central progress dialogs follow the host's open and sync events.
+      /// Dialogs that can't be set up are journaled and leave the rest of the add-in working.
+      /// </summary>
+      private static void RegisterProgressDialogs(UIControlledApplication revitApp)
+      {
+         try
+         {
+            // Called through lambdas, so a window library that can't load fails inside this try.
+            new Action(() => Views.CollaborationSWCDialog.register(revitApp))();
+            new Action(() => OpenModelObserver.registerSingleton(revitApp))();
+         }
+         catch (Exception ex)
+         {
+            CollaborateUtils.JournalCollaborationException("CollaborateApplication.OnStartup", "progress dialogs not set up: ", ex);
+         }
       }
 
       void revitApp_ViewActivated(object sender, ViewActivatedEventArgs e)

@@ -6,6 +6,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using Autodesk.Revit.DB.Events;
+using Autodesk.Revit.DB.ExternalService;
+using Autodesk.Revit.DB.ForgeDM;
+using Autodesk.Revit.DocumentExtensions.Eventing;
 using Newtonsoft.Json;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.C4R;
@@ -35,12 +39,14 @@ namespace Stubs.Host
             {
                 host.Load(manifest);
             }
+            host.Idle();
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
                 try
                 {
                     host.Run(line.Trim());
+                    host.Idle();
                 }
                 catch (Exception e)
                 {
@@ -64,6 +70,13 @@ namespace Stubs.Host
                 Console.WriteLine(name + ": OnStartup " + result);
                 m_addIns.Add(new KeyValuePair<string, IExternalApplication>(name, application));
             }
+        }
+
+        /// <summary>The host between commands: it runs the raised external events and raises Idling.</summary>
+        private void Idle()
+        {
+            ExternalEvent.RunPending(m_ui);
+            m_session.UIEvents.RaiseIdling(m_ui);
         }
 
         private void Shutdown()
@@ -99,6 +112,42 @@ namespace Stubs.Host
                 case "press":
                     Press(words[1]);
                     break;
+                case "idle":
+                    break;
+                case "activate":
+                    m_session.UIEvents.RaiseViewActivated(m_ui, ActiveDocument);
+                    break;
+                case "sync":
+                    ActiveDocument.SynchronizeWithCentral(new TransactWithCentralOptions(), new SynchronizeWithCentralOptions { Comment = string.Join(" ", words.Skip(1)) });
+                    break;
+                case "incompatible":
+                    var incompatible = new CloudSharedLocalIncompatibleEventArgs((IncompatibleOperation)Enum.Parse(typeof(IncompatibleOperation), words[1]),
+                        (IncompatibleOperationReason)Enum.Parse(typeof(IncompatibleOperationReason), words[2]), string.Join(" ", words.Skip(3)));
+                    m_session.Raise("CloudSharedLocalIncompatibleHandler", m_session, incompatible);
+                    Console.WriteLine("choice: " + incompatible.OperationChoice);
+                    break;
+                case "sync-event":
+                    DocumentEventingService.Instance.Deliver(ActiveDocument.GetCloudModelUrn(), words[1], words[2], words[3] == "start");
+                    break;
+                case "resource-error":
+                    ReportResourceError(string.Join(" ", words.Skip(1)));
+                    break;
+                case "hubs":
+                    var hubs = new GetHubsRequestedEventArgs();
+                    m_session.Raise("GetHubsRequested", m_session, hubs);
+                    Console.WriteLine("hubs: " + (hubs.Hubs == null ? "none" : string.Join("; ", hubs.Hubs.Select(h => h.Id + "|" + h.Name + "|" + h.Region))));
+                    break;
+                case "projects":
+                    var projects = new GetProjectsRequestedEventArgs(words[1], words.Length > 2 ? words[2] : "US");
+                    m_session.Raise("GetProjectsRequested", m_session, projects);
+                    Console.WriteLine("projects: " + (projects.Projects == null ? "none" : string.Join("; ", projects.Projects.Select(p => p.Id + "|" + p.Name + "|" + p.Guid))));
+                    break;
+                case "folder":
+                    var folder = new GetFolderContentsRequestedEventArgs(words[1], "US", words[2], words.Length > 3 ? words[3] : "");
+                    m_session.Raise("GetFolderContentsRequested", m_session, folder);
+                    Console.WriteLine("folder " + folder.FolderId + ": folders " + (folder.Folders == null ? "none" : string.Join("; ", folder.Folders.Select(f => f.Id + "|" + f.Name)))
+                        + ", models " + (folder.Models == null ? "none" : string.Join("; ", folder.Models.Select(m => m.Id + "|" + m.Name + "|" + m.ModelGuid))));
+                    break;
                 case "skyscraper":
                     RunSkyscraper(words);
                     break;
@@ -108,14 +157,43 @@ namespace Stubs.Host
             }
         }
 
-        /// <summary>Opens a document described by a JSON file of its properties and makes it active.</summary>
+        private Document ActiveDocument
+        {
+            get { return m_ui.ActiveUIDocument?.Document ?? throw new InvalidOperationException("No document is open."); }
+        }
+
+        /// <summary>
+        /// Opens a document described by a JSON file of its properties, makes it active and
+        /// activates its view, raising the host's open events on the way.
+        /// </summary>
         private void Open(string path)
         {
-            var document = new Document();
+            var document = new Document { Application = m_session };
             JsonConvert.PopulateObject(File.ReadAllText(path), document);
+            m_session.Raise("DocumentOpening", m_session, new DocumentOpeningEventArgs(document.PathName));
             m_session.Documents.Add(document);
             m_ui.ActiveUIDocument = new UIDocument(document);
             Console.WriteLine("opened: " + document.Title);
+            m_session.Raise("DocumentOpened", m_session, new DocumentOpenedEventArgs(document));
+            m_session.UIEvents.RaiseViewActivated(m_ui, document);
+        }
+
+        /// <summary>Hands an error to the cloud resource server, then lets the UI servers report it.</summary>
+        private void ReportResourceError(string message)
+        {
+            var resources = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.ExternalResourceService);
+            var server = resources.GetServer(A360ExternalResources.A360ResourceServer.ServerId) as A360ExternalResources.A360ResourceServer;
+            if (server == null)
+            {
+                Console.WriteLine("resource server not registered");
+                return;
+            }
+            server.ReportException(new System.Net.WebException(message));
+            var ui = ExternalServiceRegistry.GetService(ExternalServices.BuiltInExternalServices.ExternalResourceUIService);
+            foreach (var uiServerOfDb in ui.Servers.OfType<IExternalResourceUIServer>().Where(s => s.GetDBServerId() == server.GetServerId()))
+            {
+                uiServerOfDb.HandleLoadResourceResults(ActiveDocument, new List<ExternalResourceLoadData>());
+            }
         }
 
         private void Close()
@@ -126,6 +204,7 @@ namespace Stubs.Host
                 return;
             }
             Document document = m_ui.ActiveUIDocument.Document;
+            m_session.Raise("DocumentClosing", m_session, new DocumentClosingEventArgs(document));
             m_session.Documents.Remove(document);
             m_ui.ActiveUIDocument = m_session.Documents.Count == 0 ? null : new UIDocument(m_session.Documents.Last());
             Console.WriteLine("closed: " + document.Title);

@@ -40,6 +40,16 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
                 return;
             }
 
+            ChooseProjectAndCollaborate();
+        }
+
+        /// <summary>
+        /// Asks for the project and the model name until the name is accepted, then hands the
+        /// upload to the progress window. Apart from Execute, so the checks before it run without
+        /// loading the windows.
+        /// </summary>
+        private void ChooseProjectAndCollaborate()
+        {
             string modelName = string.Empty;
             IProject selectedCloudProject = null;
             // The flag is read once before the loop, so every retry shows the same kind of dialog.

@@ -68,6 +68,15 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 				return;
 			}
 
+			ChooseAndCollaborate();
+		}
+
+		/// <summary>
+		/// Lets the user pick cloud or server-based collaboration and runs the matching command.
+		/// Apart from Execute, so the save step runs without loading the window.
+		/// </summary>
+		private void ChooseAndCollaborate()
+		{
 			var collaborateWindow = new Views.CollaborateWindow(this._revitUIApplication);
 			// The choice window is owned by the native main window handle.
 			System.Windows.Interop.WindowInteropHelper oHelper = new System.Windows.Interop.WindowInteropHelper(collaborateWindow);

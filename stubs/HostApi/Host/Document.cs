@@ -186,6 +186,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
             }
             Application?.Raise("DocumentSynchronizingWithCentral", Application, new Events.DocumentSynchronizingWithCentralEventArgs(this, options));
+            Application?.Raise("WorksharedOperationProgressChanged", Application,
+                new Events.DocumentSaveToCentralProgressChangedEventArgs(this, PathName) { SaveToCentralFinished = true });
             IsModified = false;
             Console.WriteLine("synchronized with central: " + Title + (string.IsNullOrEmpty(options?.Comment) ? "" : " (" + options.Comment + ")"));
             Application?.Raise("DocumentSynchronizedWithCentral", Application, new Events.DocumentSynchronizedWithCentralEventArgs(this, Events.RevitAPIEventStatus.Succeeded));

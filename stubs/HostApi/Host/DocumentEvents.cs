@@ -296,6 +296,8 @@ namespace Autodesk.Revit.DB.ExternalService
     {
         private readonly List<IExternalServer> m_servers = new List<IExternalServer>();
 
+        public IList<IExternalServer> Servers { get { return m_servers.ToList(); } }
+
         public bool IsRegisteredServerId(Guid serverId) { return m_servers.Any(s => s.GetServerId() == serverId); }
         public void AddServer(IExternalServer server) { m_servers.Add(server); }
         public void RemoveServer(Guid serverId) { m_servers.RemoveAll(s => s.GetServerId() == serverId); }

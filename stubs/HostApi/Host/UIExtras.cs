@@ -140,7 +140,7 @@ namespace Autodesk.Revit.UI
             {
                 result = (TaskDialogResult)(1000 + number);
             }
-            else if (answer != null && Enum.TryParse(answer.Trim(), true, out TaskDialogCommonButtons button) && buttons.Contains(button))
+            else if (answer != null && !int.TryParse(answer.Trim(), out _) && Enum.TryParse(answer.Trim(), true, out TaskDialogCommonButtons button) && buttons.Contains(button))
             {
                 result = (TaskDialogResult)Enum.Parse(typeof(TaskDialogResult), button.ToString());
             }
