@@ -34,7 +34,6 @@ namespace Tests
             Store.UseFile("browser.json");
             ManageSSO.LogIn("alice");
             m_host = new UIControlledApplication(m_session);
-            UIControlledApplication.Bindings.Clear();
             Assert.Equal(Result.Succeeded, m_flags.OnStartup(m_host));
             Assert.Equal(Result.Succeeded, m_browser.OnStartup(m_host));
             // The command remembers the host application before the page can call in.
@@ -56,13 +55,13 @@ namespace Tests
         private string ForgeDmTowerId()
         {
             ForgeDm(true);
-            return (string)JArray.Parse(m_page.getProjects()).Single()["Id"];
+            return (string)JArray.Parse(m_page.getProjects()).Single(p => (string)p["Name"] == "Tower")["Id"];
         }
 
         [Fact]
         public void BrowserCommandIsEnabledWithoutADocumentOrForACloudModel()
         {
-            AddInCommandBinding binding = UIControlledApplication.Bindings["ID_COLLABORATE_BROWSER"].Single();
+            AddInCommandBinding binding = m_host.Bindings["ID_COLLABORATE_BROWSER"].Single();
             var ui = new UIApplication(m_session);
             Assert.True(binding.RaiseCanExecute(ui));
             ui.ActiveUIDocument = new UIDocument(new Document());
@@ -94,7 +93,9 @@ namespace Tests
         {
             Assert.Equal(2, JArray.Parse(m_page.getProjects()).Count);
             ForgeDm(true);
-            var project = JArray.Parse(m_page.getProjects()).Single();
+            var projects = JArray.Parse(m_page.getProjects());
+            Assert.Equal(new[] { "b.hub1", "b.team" }, projects.Select(p => (string)p["HubId"]));
+            var project = projects[0];
             Assert.Equal(new[] { "ForgeDm", "b.hub1", "b.proj1", "https://docs.invalid/b.proj1" },
                 new[] { "Type", "HubId", "ProjectId", "ProjectUrl" }.Select(k => (string)project[k]));
             Assert.Equal(new JObject { ["HubId"] = "b.hub1", ["ProjectId"] = "b.proj1" }, JObject.Parse((string)project["Id"]));

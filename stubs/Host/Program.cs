@@ -213,7 +213,7 @@ namespace Stubs.Host
         /// <summary>Presses a command: asks each binding whether it is enabled, then runs it.</summary>
         private void Press(string commandName)
         {
-            if (!UIControlledApplication.Bindings.TryGetValue(commandName, out List<AddInCommandBinding> bindings))
+            if (!m_application.Bindings.TryGetValue(commandName, out List<AddInCommandBinding> bindings))
             {
                 Console.WriteLine(commandName + ": no binding");
                 return;

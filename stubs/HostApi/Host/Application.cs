@@ -84,7 +84,14 @@ namespace Autodesk.Revit.ApplicationServices
         public void Raise<T>(string eventName, object sender, T args) where T : EventArgs
         {
             var field = typeof(ControlledApplication).GetField(eventName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            (field.GetValue(this) as EventHandler<T>)?.Invoke(sender, args);
+            try
+            {
+                (field.GetValue(this) as Delegate)?.DynamicInvoke(sender, args);
+            }
+            catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+            }
         }
     }
 
@@ -124,7 +131,7 @@ namespace Autodesk.Revit.UI
         public UIApplication getUIApplication() { return UIApplication.Current; }
 
         /// <summary>The host's command bindings, by command name.</summary>
-        public static Dictionary<string, List<AddInCommandBinding>> Bindings { get; } = new Dictionary<string, List<AddInCommandBinding>>();
+        public Dictionary<string, List<AddInCommandBinding>> Bindings { get; } = new Dictionary<string, List<AddInCommandBinding>>();
 
         public AddInCommandBinding CreateAddInCommandBinding(RevitCommandId commandId)
         {
