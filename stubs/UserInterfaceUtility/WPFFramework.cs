@@ -23,13 +23,20 @@ namespace Autodesk.Revit.WPFFramework
             m_canExecute = canExecute;
         }
 
-        public event EventHandler CanExecuteChanged;
+        private EventHandler m_canExecuteChanged;
+
+        /// <summary>Raised when asked to, and whenever WPF suggests asking commands again.</summary>
+        public event EventHandler CanExecuteChanged
+        {
+            add { m_canExecuteChanged += value; CommandManager.RequerySuggested += value; }
+            remove { m_canExecuteChanged -= value; CommandManager.RequerySuggested -= value; }
+        }
 
         public bool CanExecute(object parameter) { return m_canExecute == null || m_canExecute(parameter); }
 
         public void Execute(object parameter) { m_execute(parameter); }
 
-        public void RaiseCanExecuteChanged() { CanExecuteChanged?.Invoke(this, EventArgs.Empty); }
+        public void RaiseCanExecuteChanged() { m_canExecuteChanged?.Invoke(this, EventArgs.Empty); }
     }
 
     public class ChildWindow : Window

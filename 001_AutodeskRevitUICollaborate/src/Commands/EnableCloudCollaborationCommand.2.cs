@@ -56,13 +56,12 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
             bool useForgeDm = CollaborateHelper.GetInstance().IsForgeDmFeatureEnabled();
             // Each rejected name reopens the dialog. Cancelling, a dialog that cannot be built, or
             // no selected project leaves the method without sharing.
+            InitCollabForgeDmDialog dialog = null;
+            CollaborationInitiationDialog lastDialog = null;
             while (true)
             {
                 if (useForgeDm)
                 {
-                    // This is declared inside the loop, so the value passed to the constructor is
-                    // null on every pass.
-                    InitCollabForgeDmDialog dialog = null;
                     Views.InitCollabForgeDmDialog initCollabForgeDmDialog = null;
                     try
                     {
@@ -107,11 +106,10 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
                 }
                 else
                 {
-                    CollaborationInitiationDialog dialog = null;
                     CollaborationInitiationDialog cloudCollaborationSelectProjectWindow = null;
                     try
                     {
-                        cloudCollaborationSelectProjectWindow = new CollaborationInitiationDialog(_revitUIApplication, dialog);
+                        cloudCollaborationSelectProjectWindow = new CollaborationInitiationDialog(_revitUIApplication, lastDialog);
                     }
                     catch (Exception ex)
                     {
@@ -131,14 +129,14 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
                     {
                         // This matches the other branch, except that the exception is not passed
                         // to CommonExceptionProcessed.
-                        dialog = cloudCollaborationSelectProjectWindow;
+                        lastDialog = cloudCollaborationSelectProjectWindow;
                         cloudCollaborationSelectProjectWindow.Close();
                         ExceptionUtils.ShowFailedCollaborationError();
                         continue;
                     }
                     if (true != cloudCollaborationSelectProjectWindow.DialogResult || cloudCollaborationSelectProjectWindow.SelectedCloudProject == null)
                         return;
-                    dialog = cloudCollaborationSelectProjectWindow;
+                    lastDialog = cloudCollaborationSelectProjectWindow;
                     modelName = cloudCollaborationSelectProjectWindow.ModelName;
                     selectedCloudProject = cloudCollaborationSelectProjectWindow.SelectedCloudProject;
                 }
@@ -167,6 +165,11 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
                 {
                     throw;
                 }
+            }
+
+            if (window == null)
+            {
+                return;
             }
 
             // During journal replay, events are disabled and the window's commands run directly

@@ -18,7 +18,7 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             typeof(CollaborationInitiationUnifiedViewModel));
 
         public static readonly DependencyProperty SelectedHubProperty =
-            DependencyProperty.Register("SelectedHub", typeof(HubViewModel),
+            DependencyProperty.Register("SelectedCloudHub", typeof(HubViewModel),
             typeof(CollaborationInitiationUnifiedViewModel), new UIPropertyMetadata(null,
                 (s, e) => ((CollaborationInitiationUnifiedViewModel)s).OnSelectedCloudHubChanged(e)));
 

@@ -70,6 +70,11 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             if (projects != null)
             {
                 projects.ForEach(p => { projectViewModelList.Add(new ProjectViewModel(p)); });
+                // The create entry comes last; with no project at all the list keeps only the hint.
+                if (projects.Count > 0)
+                {
+                    projectViewModelList.Add(ProjectViewModel.NewProjectPlaceholder());
+                }
             }
             CloudProjects = new ObservableCollection<ProjectViewModel>(projectViewModelList);
 

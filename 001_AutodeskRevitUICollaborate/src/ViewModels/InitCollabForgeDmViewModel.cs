@@ -235,7 +235,7 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
                 if (value != _selectedCloudProject)
                 {
                     _selectedCloudProject = value;
-                    OnPropertyChanged("SelectedCloudProjectItemName"); // This is needed only for text
+                    OnPropertyChanged("SelectedCloudProject"); // This is needed only for text
                 }
             }
         }

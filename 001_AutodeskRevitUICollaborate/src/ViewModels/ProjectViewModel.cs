@@ -96,6 +96,10 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
                 {
                     return CollaborateUIRes.Browse;
                 }
+                else if (IsCreatePlaceholder)
+                {
+                    return CollaborateUIRes.CreateNewProject;
+                }
                 else if (Project != null)
                 {
                     return Project.Name;

@@ -32,7 +32,7 @@ namespace Autodesk.Revit.UI.Collaborate.Views
             // cancelled.
             this.ContentRendered += (o, e) =>
                {
-                   if (vm.Paths.Count <= 1)
+                   if (vm.Paths.Count == 0)
                    {
                        TaskDialog noCloudProjectsAccess = new TaskDialog(CollaborateUIRes.NoA360ProjectAccessTitle)
                        {

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB.Collaborate;
 using Autodesk.Revit.DB.Collaborate.Interface;
+using Autodesk.Revit.UI.Collaborate.Commands;
 using Autodesk.Revit.UI.Collaborate.ViewModels;
 using Autodesk.UI.Windows;
 
@@ -90,6 +91,16 @@ namespace Autodesk.Revit.UI.Collaborate.Views
                 var vm = DataContext as CollaborationInitiationViewModel;
                 if (vm != null && A360ProjectCombo.SelectedItem is ProjectViewModel selectedProject)
                 {
+                    // The create entry opens the create-project dialog; a created project joins
+                    // the list selected, otherwise the previous choice comes back.
+                    if (selectedProject.IsCreatePlaceholder)
+                    {
+                        var createProject = new ShowCreateCloudProjectCommand(_revitUIApplication);
+                        createProject.Execute(this);
+                        vm.AddCloudProject(createProject.NewCloudProject);
+                        A360ProjectCombo.SelectedItem = vm.SelectedCloudProject;
+                        return;
+                    }
                     // Records the chosen project in the journal before the view model is updated.
                     _revitUIApplication.Application.WriteJournalComment("Selected Project -" + CollaborateUtils.ObjectPropertiesAsString(selectedProject.Project), true);
                     if (vm.SelectedCloudProject != selectedProject)
