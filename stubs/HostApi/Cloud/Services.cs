@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             {
                 throw new ArgumentException("A model needs a name.");
             }
-            return Change(projectId, modelId, model => model.Name = name.Trim());
+            return JsonConvert.SerializeObject(Describe(Change(projectId, modelId, model => model.Name = name.Trim()), projectId));
         }
 
         /// <summary>Moves the model to the trash.</summary>
@@ -92,25 +92,22 @@ namespace Autodesk.Revit.DB.Collaborate.Services
 
         public Task<Model> setModelBorrowingUsersAsync(Guid projectId, Guid modelId, string[] users)
         {
-            return Task.Run(() =>
-            {
-                setModelBorrowingUsers(projectId, modelId, users);
-                return CloudStore.Use(data => CloudStore.FindModel(data, projectId, modelId));
-            });
+            return Task.Run(() => Change(projectId, modelId, model => model.Users = users));
         }
 
         public string setModelBorrowingUsers(Guid projectId, Guid modelId, string[] users)
         {
-            return Change(projectId, modelId, model => model.Users = users);
+            return JsonConvert.SerializeObject(Describe(Change(projectId, modelId, model => model.Users = users), projectId));
         }
 
-        private static string Change(Guid projectId, Guid modelId, Action<Model> change)
+        /// <summary>Changes the model in the store; answers it as changed.</summary>
+        private static Model Change(Guid projectId, Guid modelId, Action<Model> change)
         {
             return CloudStore.Use(data =>
             {
                 Model model = CloudStore.FindModel(data, projectId, modelId);
                 change(model);
-                return JsonConvert.SerializeObject(Describe(model, projectId));
+                return model;
             }, changes: true);
         }
 

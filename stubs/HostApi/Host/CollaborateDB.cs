@@ -250,7 +250,7 @@ namespace Autodesk.Revit.DB.Collaborate
         {
             return CloudStore.Use(data =>
             {
-                var project = new ObjectModel.Project { Id = Guid.NewGuid(), Name = name, Version = (int)(long.Parse(GetRevitVersion()) % 100) };
+                var project = new ObjectModel.Project { Id = Guid.NewGuid(), Name = name, Version = (int)Manager.Interface.ManagementClientInterface.GetProjectVersion(GetRevitVersion()) };
                 data.Projects.Add(project);
                 return ToInterface(project);
             }, changes: true);
