@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using A360ExternalResources;
+using Autodesk.C4R.Client.Forge.Model.Generic;
 using Autodesk.Revit.CloudWorksharing.Shared;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Collaborate;
@@ -151,6 +152,38 @@ namespace Tests
             };
             Assert.Equal("rejected: dialog: " + CollaborateUIRes.ModelNameDuplicatedTitle, check("Site", folder));
             Assert.Equal("Annex", check("Annex", folder));
+        }
+
+        [Fact]
+        public void CloudSharingBehindTheLicenceCheckUploadsTheModelAndSavesItsLocalCopy()
+        {
+            var request = new IProject
+            {
+                Name = "Tower",
+                ExternalServices = new List<IExternalService> { new IExternalService { Id = "b.proj1", Name = "ForgeDm", Data = new Dictionary<string, object> { { "hubId", "b.hub1" } } } }
+            };
+            IProject chosen = CollaborateUtils.AddCloudProject(request);
+            Assert.Equal(chosen.Id, CollaborateUtils.AddCloudProject(request).Id);
+            Assert.Equal(chosen.Id, ManagementClientWrapper.AddProjectAsync(chosen).Result.Id);
+            Assert.Single(Store.Read().Projects, p => p.Name == "Tower" && p.Models.Count == 0);
+            string root = CloudResourceManager.GetInstance().GetProjects("b.hub1").Single().RootFolderUrn;
+            Assert.False(CloudResourceManager.GetInstance().CheckFolderPermissionsAsync("b.proj1", Urn.FromString(root), new[] { "create" }).Result);
+
+            request.Id = chosen.Id;
+            ((Dictionary<string, object>)request.ExternalServices.Single().Data).Add("folderId", "urn:f1");
+            Document document = m_host.Open(new Document { Title = "Annex", PathName = "/p/Annex.rvt" });
+            var saves = new List<string>();
+            m_host.App.DocumentSavingAs += (sender, args) => saves.Add("saving " + (args.IsSavingAsMasterFile ? "cloud" : "local"));
+            m_host.App.DocumentSavedAs += (sender, args) => saves.Add("saved " + (args.IsSavingAsMasterFile ? "cloud " + args.Document.CloudModelGUID : "local " + args.Status));
+            HostSession.Console("", () =>
+            {
+                CollaborateUtils.EnableWorkshareForCloud(document, "Annex", request);
+                CollaborateUtils.SaveToCloud(document, "Annex", request);
+            });
+            Guid model = Store.Read().Projects.Single(p => p.Id == chosen.Id).Models.Single(m => m.Name == "Annex").Id;
+            Assert.Equal(new[] { "saving cloud", "saved cloud " + model, "saving local", "saved local Succeeded" }, saves);
+            Assert.Contains(CloudResourceManager.GetInstance().GetFolderContents("b.proj1", Urn.FromString("urn:f1"), false), c => c.Item?.ModelGuid == model);
+            Assert.True(document.IsModelInCloud && document.IsLocalModel && document.PathName.EndsWith(model + ".rvt"));
         }
 
         [Fact]

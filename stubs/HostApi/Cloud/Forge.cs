@@ -102,7 +102,17 @@ namespace Stubs.Cloud
 
     public class StoreProject : Project
     {
+        /// <summary>The project's top folders: the folders of its root folder.</summary>
         public List<StoreFolder> Folders { get; set; } = new List<StoreFolder>();
+        /// <summary>The root folder's permissions by user and its model items.</summary>
+        public Dictionary<string, List<string>> Permissions { get; set; } = new Dictionary<string, List<string>>();
+        public List<C4RModelItem> Items { get; set; } = new List<C4RModelItem>();
+
+        internal StoreFolder Root { get { return new StoreFolder { Id = RootFolderUrn, Name = Name, Folders = Folders, Permissions = Permissions, Items = Items }; } }
+
+        /// <summary>Every project has a root folder; one that the store doesn't name is named after the project.</summary>
+        [System.Runtime.Serialization.OnDeserialized]
+        private void NameRootFolder(System.Runtime.Serialization.StreamingContext context) { RootFolderUrn = RootFolderUrn ?? "urn:" + Id + ":root"; }
     }
 
     public class StoreFolder : Folder
@@ -180,7 +190,7 @@ namespace Autodesk.Revit.DB.Collaborate
         internal static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
         {
             var project = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
-            var folders = new Stack<StoreFolder>(project.Folders);
+            var folders = new Stack<StoreFolder>(new[] { project.Root });
             while (folders.Count > 0)
             {
                 StoreFolder folder = folders.Pop();

@@ -251,16 +251,30 @@ namespace Autodesk.Revit.DB.Collaborate
             return CloudStore.Use(data =>
             {
                 var project = new ObjectModel.Project { Id = Guid.NewGuid(), Name = name, Version = (int)Manager.Interface.ManagementClientInterface.GetProjectVersion(GetRevitVersion()) };
+                // Its service in the store's first hub, as every project of the store has one.
+                project.ExternalServices = new List<ObjectModel.ExternalService>
+                {
+                    new ObjectModel.ExternalService { Id = project.Id.ToString(), Name = "A360", Data = new Dictionary<string, object> { { Manager.Interface.Constants.ExternalServicesHubId, data.Hubs.FirstOrDefault()?.Id } } }
+                };
                 data.Projects.Add(project);
                 return ToInterface(project);
             }, changes: true);
         }
 
-        /// <summary>Registers a project with the collaboration service under a new id.</summary>
+        /// <summary>
+        /// Registers a project with the collaboration service under a new id; a project that the
+        /// store already holds, by its id or by one of its external services, is answered as it is.
+        /// </summary>
         public static IProject AddCloudProject(IProject request)
         {
             return CloudStore.Use(data =>
             {
+                ObjectModel.Project known = data.Projects.Find(p => p.Id == request.Id
+                    || p.ExternalServices.Any(s => request.ExternalServices.Any(r => r.Id == s.Id && r.Name == s.Name)));
+                if (known != null)
+                {
+                    return ToInterface(known);
+                }
                 var project = new ObjectModel.Project
                 {
                     Id = Guid.NewGuid(),
@@ -280,7 +294,11 @@ namespace Autodesk.Revit.DB.Collaborate
             Journal("Collaborate: worksharing enabled for " + modelName + " in " + project.Name);
         }
 
-        /// <summary>Uploads the document as a new model of the project; the document becomes its local copy.</summary>
+        /// <summary>
+        /// Uploads the document as a new model of the project (the master file), then saves the
+        /// document as its local copy in the cloud cache. Each save raises SavingAs and SavedAs.
+        /// A ForgeDm project's model is also listed in the folder that its service names.
+        /// </summary>
         public static void SaveToCloud(Document document, string modelName, IProject project)
         {
             if (!ManageSSO.isLoginValid())
@@ -297,20 +315,33 @@ namespace Autodesk.Revit.DB.Collaborate
                 Versions = { new ObjectModel.ModelVersion { Version = 1, User = ManageSSO.getLoginUserId(), Time = DateTime.UtcNow, Comment = "Initial upload" } }
             };
             model.LineageURN = "urn:lineage:" + model.Id;
+            document.Application?.Raise("DocumentSavingAs", document.Application, new Events.DocumentSavingAsEventArgs(document, "cloud:" + model.LogicalPath, true));
             CloudStore.Use(data =>
             {
                 CloudStore.FindProject(data, project.Id).Models.Add(model);
+                IExternalService forgeDm = project.ExternalServices.FirstOrDefault(s => s.Name == "ForgeDm");
+                if (forgeDm?.Data is Dictionary<string, object> service && service.TryGetValue(Manager.Interface.Constants.ExternalServicesFolderId, out object folderId))
+                {
+                    CloudResourceManager.FindFolder(data, forgeDm.Id, (string)folderId).Items.Add(new C4RModelItem
+                    {
+                        Id = "item:" + model.Id, DisplayName = modelName + ".rvt", ProjectGuid = project.Id, ModelGuid = model.Id, LineageUrn = model.LineageURN
+                    });
+                }
                 return model;
             }, changes: true);
             document.IsWorkshared = true;
             document.IsModelInCloud = true;
-            document.IsLocalModel = true;
             document.CloudModelGUID = model.Id;
             document.WorksharingCentralGUID = model.Id;
             document.WorksharingProjectGUID = project.Id;
             document.CloudModelUrn = "urn:adsk.wipprod:fs.file:vf." + model.Id;
-            document.IsModified = false;
             Journal("Collaborate: " + modelName + " saved to the cloud in " + project.Name);
+            document.Application?.Raise("DocumentSavedAs", document.Application, new Events.DocumentSavedAsEventArgs(document, true));
+
+            string localPath = Path.Combine(LocalCloudCache.getRootPath(), project.Id.ToString(), model.Id + ".rvt");
+            document.Application?.Raise("DocumentSavingAs", document.Application, new Events.DocumentSavingAsEventArgs(document, localPath, false));
+            document.SaveToCache(modelName, project, model.Id);
+            document.Application?.Raise("DocumentSavedAs", document.Application, new Events.DocumentSavedAsEventArgs(document, false));
         }
 
         /// <summary>Sends the log item's properties as analytics through the registered Skyscraper client.</summary>

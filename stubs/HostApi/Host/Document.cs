@@ -159,6 +159,7 @@ namespace Autodesk.Revit.DB
 
         public void SaveAs(string path)
         {
+            Application?.Raise("DocumentSavingAs", Application, new Events.DocumentSavingAsEventArgs(this, path, false));
             PathName = path;
             Title = System.IO.Path.GetFileNameWithoutExtension(path.Replace('\\', '/'));
             IsModified = false;
@@ -186,9 +187,13 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
             }
             Application?.Raise("DocumentSynchronizingWithCentral", Application, new Events.DocumentSynchronizingWithCentralEventArgs(this, options));
+            // Save to central under way, then finished, then the local save after it.
+            Application?.Raise("WorksharedOperationProgressChanged", Application, new Events.DocumentSaveToCentralProgressChangedEventArgs(this, PathName));
             Application?.Raise("WorksharedOperationProgressChanged", Application,
                 new Events.DocumentSaveToCentralProgressChangedEventArgs(this, PathName) { SaveToCentralFinished = true });
             IsModified = false;
+            Application?.Raise("WorksharedOperationProgressChanged", Application,
+                new Events.DocumentSaveToLocalProgressChangedEventArgs(this, PathName) { TotalStreams = 1, FinishedStreams = 1, SaveToLocalFinished = true });
             Console.WriteLine("synchronized with central: " + Title + (string.IsNullOrEmpty(options?.Comment) ? "" : " (" + options.Comment + ")"));
             Application?.Raise("DocumentSynchronizedWithCentral", Application, new Events.DocumentSynchronizedWithCentralEventArgs(this, Events.RevitAPIEventStatus.Succeeded));
         }
