@@ -129,6 +129,7 @@ namespace Tests
             Assert.Equal(new object[] { "Shown", "multiuser", null }, new object[] { (string)model["Name"], (string)model["ModelType"], (string)model["DeletedBy"] });
             Assert.Empty(JObject.Parse(m_page.relinquishElements(Tower, Core, "", "multiuser"))["Users"]);
             Assert.Empty(Store.Read().Projects[0].Models[0].Users);
+            Assert.Contains(JArray.Parse(m_page.getProjectModelData(ForgeDmTowerId())), m => (string)m["Name"] == "Core A.rvt");
         }
 
         [Fact]

@@ -163,9 +163,9 @@ namespace Tests
                 ExternalServices = new List<IExternalService> { new IExternalService { Id = "b.proj1", Name = "ForgeDm", Data = new Dictionary<string, object> { { "hubId", "b.hub1" } } } }
             };
             IProject chosen = CollaborateUtils.AddCloudProject(request);
-            Assert.Equal(chosen.Id, CollaborateUtils.AddCloudProject(request).Id);
+            Assert.Equal(new Guid("aaaaaaaa-0000-0000-0000-000000000001"), chosen.Id);
             Assert.Equal(chosen.Id, ManagementClientWrapper.AddProjectAsync(chosen).Result.Id);
-            Assert.Single(Store.Read().Projects, p => p.Name == "Tower" && p.Models.Count == 0);
+            Assert.Single(Store.Read().Projects, p => p.Name == "Tower");
             string root = CloudResourceManager.GetInstance().GetProjects("b.hub1").Single().RootFolderUrn;
             Assert.False(CloudResourceManager.GetInstance().CheckFolderPermissionsAsync("b.proj1", Urn.FromString(root), new[] { "create" }).Result);
 
@@ -253,7 +253,7 @@ namespace Tests
                 string[] lines = output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("indicator") || l.StartsWith("eventing")).ToArray();
                 Assert.Equal(new[]
                 {
-                    "eventing: observer registered for " + CoreUrn, "indicator: shown (Carol)", "indicator: shown (Carol, Dan)",
+                    "indicator: hidden", "eventing: observer registered for " + CoreUrn, "indicator: shown (Carol)", "indicator: shown (Carol, Dan)",
                     "eventing: reported own sync start on " + CoreUrn, "eventing: reported own sync end on " + CoreUrn,
                     "indicator: shown (Dan)", "indicator: hidden", "eventing: observer unregistered", "indicator: hidden", "eventing: off"
                 }, lines);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 
 namespace Tests
@@ -23,8 +24,10 @@ namespace Tests
         public Document Open(Document document)
         {
             document.Application = App;
+            App.Raise("DocumentOpening", App, new DocumentOpeningEventArgs(document.PathName));
             App.Documents.Add(document);
             UI.ActiveUIDocument = new UIDocument(document);
+            App.Raise("DocumentOpened", App, new DocumentOpenedEventArgs(document));
             App.UIEvents.RaiseViewActivated(UI, document);
             return document;
         }

@@ -389,9 +389,6 @@ namespace Autodesk.Revit.UI.Collaborate
       }
 
       /// <summary>
-      /// Capture the main window so that our dialogs can be parented to Revit.
-      /// </summary>
-      /// <summary>
       /// Sets up the "who is syncing" indicator with the host's document-eventing factory and
       /// channel configuration. A user already signed in gets the eventing at once; later sign-ins
       /// reach the indicator as a login observer.
@@ -407,6 +404,9 @@ namespace Autodesk.Revit.UI.Collaborate
          }
       }
 
+      /// <summary>
+      /// Capture the main window so that our dialogs can be parented to Revit.
+      /// </summary>
       private IntPtr GetRevitMainWindowHandle()
       {
          // This starts as IntPtr.Zero. It stays zero when the process has no main window, and

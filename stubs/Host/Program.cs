@@ -66,7 +66,17 @@ namespace Stubs.Host
                 string name = (string)addIn.Element("Name");
                 string assemblyPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(manifestPath)), (string)addIn.Element("Assembly"));
                 var application = (IExternalApplication)Assembly.LoadFrom(assemblyPath).CreateInstance((string)addIn.Element("FullClassName"), false);
-                Result result = application.OnStartup(m_application);
+                Result result;
+                try
+                {
+                    result = application.OnStartup(m_application);
+                }
+                catch (Exception e)
+                {
+                    // The host reports an add-in whose start throws as failed and goes on with the others.
+                    Console.WriteLine(name + ": " + e.GetType().Name + ": " + e.Message);
+                    result = Result.Failed;
+                }
                 Console.WriteLine(name + ": OnStartup " + result);
                 m_addIns.Add(new KeyValuePair<string, IExternalApplication>(name, application));
             }
@@ -208,6 +218,10 @@ namespace Stubs.Host
             m_session.Documents.Remove(document);
             m_ui.ActiveUIDocument = m_session.Documents.Count == 0 ? null : new UIDocument(m_session.Documents.Last());
             Console.WriteLine("closed: " + document.Title);
+            if (m_ui.ActiveUIDocument != null)
+            {
+                m_session.UIEvents.RaiseViewActivated(m_ui, m_ui.ActiveUIDocument.Document);
+            }
         }
 
         /// <summary>Presses a command: asks each binding whether it is enabled, then runs it.</summary>

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
     using Autodesk.Bcg.Diagnostics;
     /// <summary>
     /// Keeps one Revit external event, its handler and its parameter slot per task type. Only the
-    /// two types registered in the constructor can be raised.
+    /// three types registered in the constructor can be raised.
     /// </summary>
     public partial class ExternalEventMgr
     {

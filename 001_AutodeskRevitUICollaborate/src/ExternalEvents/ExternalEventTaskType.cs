@@ -13,7 +13,7 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
     public enum ExternalEventTaskType
     {
         /// <summary>
-        /// Member order fixes the values 0 and 1; reordering changes any stored or compared number.
+        /// Member order fixes the values 0, 1 and 2; reordering changes any stored or compared number.
         /// </summary>
         StartWorksharingAndCreateWorksets,
         SaveProjectToA360,

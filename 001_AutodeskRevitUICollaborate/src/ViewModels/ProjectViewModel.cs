@@ -48,7 +48,7 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
         /// </summary>
         public static ProjectViewModel NewProjectPlaceholder()
         {
-            // Name has no case for this placeholder; it falls through to the empty project text.
+            // Name shows the create-project text for this placeholder.
             return new ProjectViewModel(null, PlaceholderType.CreatePlaceholder);
         }
         #endregion
@@ -81,8 +81,8 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
         public bool IsCreatePlaceholder { get { return _placeholder == PlaceholderType.CreatePlaceholder; } }
         public bool IsSelectHintPlaceholder { get { return _placeholder == PlaceholderType.SelectPlaceholder; } }
         /// <summary>
-        /// Placeholder checks take precedence over Project; any entry without a project that is not
-        /// a select or browse placeholder shows the empty project text.
+        /// Placeholder checks take precedence over Project; any other entry without a project shows
+        /// the empty project text.
         /// </summary>
         public string Name
         {

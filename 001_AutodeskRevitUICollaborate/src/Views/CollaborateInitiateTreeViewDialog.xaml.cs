@@ -27,9 +27,8 @@ namespace Autodesk.Revit.UI.Collaborate.Views
                  vm.AssignProperties(lastVM);
             }
 
-            // Checked after rendering so the warning appears over a visible window; one path or
-            // fewer is treated as having no usable cloud projects, and the dialog closes as
-            // cancelled.
+            // Checked after rendering so the warning appears over a visible window; no path is
+            // treated as having no usable cloud projects, and the dialog closes as cancelled.
             this.ContentRendered += (o, e) =>
                {
                    if (vm.Paths.Count == 0)

@@ -207,10 +207,13 @@
     }
 
     // The publish calls run in the background; their result is read once, by the model's id.
-    function poll(model) {
+    // Leaving the model's project drops the results, so the poll stops there.
+    function poll(model, from) {
+        from = from || project;
         window.setTimeout(run(function () {
+            if (project !== from) { return; }
             var status = host.getPublishModelStatus(model.Id);
-            if (status === null || status === undefined) { poll(model); return; }
+            if (status === null || status === undefined) { poll(model, from); return; }
             var info = JSON.parse(status);
             show("modelView", true);
             clear("modelDetails").appendChild(text(model.Name + ", " + str("Version") + " " + info.Version + ": " + info.Status +

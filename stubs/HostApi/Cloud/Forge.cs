@@ -187,6 +187,21 @@ namespace Autodesk.Revit.DB.Collaborate
             return hub.Projects.Find(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
         }
 
+        /// <summary>Every model item in the folders of every hub project.</summary>
+        internal static IEnumerable<C4RModelItem> AllItems(CloudData data)
+        {
+            var folders = new Stack<StoreFolder>(data.Hubs.SelectMany(h => h.Projects).Select(p => p.Root));
+            while (folders.Count > 0)
+            {
+                StoreFolder folder = folders.Pop();
+                folder.Folders.ForEach(folders.Push);
+                foreach (C4RModelItem item in folder.Items)
+                {
+                    yield return item;
+                }
+            }
+        }
+
         internal static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
         {
             var project = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using C4RModelItem = Autodesk.C4R.Client.Forge.Model.Generic.C4RModelItem;
 using Autodesk.RevitServer.Management.Client.ObjectModel;
 using Newtonsoft.Json;
 using Stubs.Cloud;
@@ -68,7 +69,21 @@ namespace Autodesk.Revit.DB.Collaborate.Services
             {
                 throw new ArgumentException("A model needs a name.");
             }
-            return JsonConvert.SerializeObject(Describe(Change(projectId, modelId, model => model.Name = name.Trim()), projectId));
+            return JsonConvert.SerializeObject(Describe(CloudStore.Use(data =>
+            {
+                Model model = CloudStore.FindModel(data, projectId, modelId);
+                model.Name = name.Trim();
+                // One model has one name: its items in the hubs' folders are renamed with it.
+                foreach (C4RModelItem item in CloudResourceManager.AllItems(data).Where(i => i.ModelGuid == modelId))
+                {
+                    item.DisplayName = model.Name + ".rvt";
+                    if (item.TipVersion != null)
+                    {
+                        item.TipVersion.Name = item.DisplayName;
+                    }
+                }
+                return model;
+            }, changes: true), projectId));
         }
 
         /// <summary>Moves the model to the trash.</summary>

@@ -263,13 +263,15 @@ namespace Autodesk.Revit.DB.Collaborate
 
         /// <summary>
         /// Registers a project with the collaboration service under a new id; a project that the
-        /// store already holds, by its id or by one of its external services, is answered as it is.
+        /// store already holds, by its id, by one of its external services or as the project of the
+        /// hub project that a ForgeDm service names, is answered as it is.
         /// </summary>
         public static IProject AddCloudProject(IProject request)
         {
             return CloudStore.Use(data =>
             {
-                ObjectModel.Project known = data.Projects.Find(p => p.Id == request.Id
+                StoreProject hubProject = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(h => request.ExternalServices.Any(r => r.Name == "ForgeDm" && r.Id == h.Id));
+                ObjectModel.Project known = data.Projects.Find(p => p.Id == request.Id || p.Id == hubProject?.Guid
                     || p.ExternalServices.Any(s => request.ExternalServices.Any(r => r.Id == s.Id && r.Name == s.Name)));
                 if (known != null)
                 {
@@ -283,6 +285,10 @@ namespace Autodesk.Revit.DB.Collaborate
                     ExternalServices = request.ExternalServices.Select(s => new ObjectModel.ExternalService { Id = s.Id, Name = s.Name, Data = s.Data }).ToList()
                 };
                 data.Projects.Add(project);
+                if (hubProject != null)
+                {
+                    hubProject.Guid = project.Id;
+                }
                 return ToInterface(project);
             }, changes: true);
         }

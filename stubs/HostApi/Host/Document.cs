@@ -223,8 +223,8 @@ namespace Autodesk.Revit.DB
     {
         public ModelPath(string path) { Path = path; }
         public string Path { get; }
-        /// <summary>A cloud model's path starts with "cloud:" or "BIM 360://".</summary>
-        public bool CloudPath { get { return Path.StartsWith("cloud:", StringComparison.OrdinalIgnoreCase) || Path.StartsWith("BIM 360://", StringComparison.OrdinalIgnoreCase); } }
+        /// <summary>A cloud model's path starts with "cloud:".</summary>
+        public bool CloudPath { get { return Path.StartsWith("cloud:", StringComparison.OrdinalIgnoreCase); } }
     }
 
     public static class ModelPathUtils

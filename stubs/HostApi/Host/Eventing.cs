@@ -13,10 +13,7 @@ using Autodesk.Revit.DocumentExtensions.Eventing.Events;
 namespace Autodesk.Gateway.Client.Notification.Requests
 {
     /// <summary>The notification channel settings the gateway gives for the user's session.</summary>
-    public class GetChannelConfigurationResponse
-    {
-        public string ChannelPrefix { get; set; } = "swc";
-    }
+    public class GetChannelConfigurationResponse { }
 }
 
 namespace Autodesk.Revit.DocumentExtensions.Eventing.Events
@@ -146,18 +143,6 @@ namespace Autodesk.Revit.DocumentExtensions.Eventing
             foreach (var observer in observers.ToList())
             {
                 observer.OnEventAsync(new SyncWithCentralEvent(message));
-            }
-        }
-
-        /// <summary>The model's channel became unavailable.</summary>
-        public void Expire(string modelUrn)
-        {
-            if (m_observers.TryGetValue(modelUrn, out var observers))
-            {
-                foreach (var observer in observers.ToList())
-                {
-                    observer.OnErrorAsync(new EventingChannelExpiredError());
-                }
             }
         }
 
