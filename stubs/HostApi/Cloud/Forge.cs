@@ -190,32 +190,25 @@ namespace Autodesk.Revit.DB.Collaborate
         /// <summary>Every model item in the folders of every hub project.</summary>
         internal static IEnumerable<C4RModelItem> AllItems(CloudData data)
         {
-            var folders = new Stack<StoreFolder>(data.Hubs.SelectMany(h => h.Projects).Select(p => p.Root));
-            while (folders.Count > 0)
-            {
-                StoreFolder folder = folders.Pop();
-                folder.Folders.ForEach(folders.Push);
-                foreach (C4RModelItem item in folder.Items)
-                {
-                    yield return item;
-                }
-            }
+            return FoldersUnder(data.Hubs.SelectMany(h => h.Projects).Select(p => p.Root)).SelectMany(f => f.Items);
         }
 
         internal static StoreFolder FindFolder(CloudData data, string projectId, string folderUrn)
         {
             var project = data.Hubs.SelectMany(h => h.Projects).FirstOrDefault(p => p.Id == projectId) ?? throw new KeyNotFoundException("No project " + projectId + ".");
-            var folders = new Stack<StoreFolder>(new[] { project.Root });
+            return FoldersUnder(new[] { project.Root }).FirstOrDefault(f => f.Id == folderUrn) ?? throw new KeyNotFoundException("No folder " + folderUrn + ".");
+        }
+
+        /// <summary>The folders and all the folders within them, found as they are needed.</summary>
+        private static IEnumerable<StoreFolder> FoldersUnder(IEnumerable<StoreFolder> tops)
+        {
+            var folders = new Stack<StoreFolder>(tops);
             while (folders.Count > 0)
             {
                 StoreFolder folder = folders.Pop();
-                if (folder.Id == folderUrn)
-                {
-                    return folder;
-                }
                 folder.Folders.ForEach(folders.Push);
+                yield return folder;
             }
-            throw new KeyNotFoundException("No folder " + folderUrn + ".");
         }
     }
 }

@@ -128,6 +128,9 @@ namespace Autodesk.Revit.DB.Collaborate
     public static class LocalCloudCache
     {
         public static string getRootPath() { return Path.Combine(Path.GetTempPath(), "CollaborationCache"); }
+
+        /// <summary>Where the local copy of a project's cloud model is kept.</summary>
+        internal static string ModelPath(Guid projectId, Guid modelId) { return Path.Combine(getRootPath(), projectId.ToString(), modelId + ".rvt"); }
     }
 
     public class ProjectNameComparer : IComparer<IProject>
@@ -344,8 +347,7 @@ namespace Autodesk.Revit.DB.Collaborate
             Journal("Collaborate: " + modelName + " saved to the cloud in " + project.Name);
             document.Application?.Raise("DocumentSavedAs", document.Application, new Events.DocumentSavedAsEventArgs(document, true));
 
-            string localPath = Path.Combine(LocalCloudCache.getRootPath(), project.Id.ToString(), model.Id + ".rvt");
-            document.Application?.Raise("DocumentSavingAs", document.Application, new Events.DocumentSavingAsEventArgs(document, localPath, false));
+            document.Application?.Raise("DocumentSavingAs", document.Application, new Events.DocumentSavingAsEventArgs(document, LocalCloudCache.ModelPath(project.Id, model.Id), false));
             document.SaveToCache(modelName, project, model.Id);
             document.Application?.Raise("DocumentSavedAs", document.Application, new Events.DocumentSavedAsEventArgs(document, false));
         }

@@ -174,7 +174,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new Autodesk.Revit.Exceptions.RevitServerUnauthenticatedUserException("Nobody is logged in.");
             }
-            PathName = System.IO.Path.Combine(Autodesk.Revit.DB.Collaborate.LocalCloudCache.getRootPath(), project.Id.ToString(), modelGuid + ".rvt");
+            PathName = Autodesk.Revit.DB.Collaborate.LocalCloudCache.ModelPath(project.Id, modelGuid);
             IsLocalModel = true;
             IsModified = false;
             Console.WriteLine("saved to the cloud cache: " + modelName + " (" + project.Name + ")");
