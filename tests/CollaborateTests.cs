@@ -15,6 +15,8 @@ using Autodesk.Revit.DocumentExtensions.Eventing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Collaborate;
 using Autodesk.Revit.UI.Collaborate.Commands;
+using Autodesk.Revit.UI.Collaborate.ExternalEvents;
+using Autodesk.Revit.UI.Collaborate.Notification;
 using Autodesk.Revit.UI.Collaborate.Utils;
 using Autodesk.Revit.UI.Collaborate.Worksharing;
 using Autodesk.Revit.UI.Collaborate.WorksharingActivities;
@@ -83,6 +85,7 @@ namespace Tests
         {
             Func<string> state = () => (m_host.CanExecute("ID_COLLABORATE") ? "C" : "-") + (m_host.CanExecute("ID_COLLABORATE_360") ? "C360" : "-");
             Assert.Equal("--", state());
+            Assert.False(new EnableCloudCollaborationCommand(m_host.UI).CanExecute(null));
             m_host.Open(new Document());
             Assert.Equal("C-", state());
             m_host.Open(new Document { IsWorkshared = true, IsCentralModel = true, PathName = "/p/Office.rvt" });
@@ -184,6 +187,23 @@ namespace Tests
             Assert.Equal(new[] { "saving cloud", "saved cloud " + model, "saving local", "saved local Succeeded" }, saves);
             Assert.Contains(CloudResourceManager.GetInstance().GetFolderContents("b.proj1", Urn.FromString("urn:f1"), false), c => c.Item?.ModelGuid == model);
             Assert.True(document.IsModelInCloud && document.IsLocalModel && document.PathName.EndsWith(model + ".rvt"));
+
+            // A step raised again while pending runs once, with the latest parameters.
+            var ran = new List<object>();
+            var steps = new ExternalEventMgr();
+            steps.CreateEventHandler(ExternalEventTaskType.SaveProjectToA360, new Step(() => ran.Add(steps.GetParameters(ExternalEventTaskType.SaveProjectToA360)[0])));
+            steps.Raise(ExternalEventTaskType.SaveProjectToA360, new object[] { "first" });
+            Assert.Equal(ExternalEventRequest.Accepted, steps.Raise(ExternalEventTaskType.SaveProjectToA360, new object[] { "second" }));
+            m_host.Idle();
+            Assert.Equal(new object[] { "second" }, ran);
+        }
+
+        private class Step : IExternalEventHandler
+        {
+            private readonly Action m_run;
+            public Step(Action run) { m_run = run; }
+            public void Execute(UIApplication app) { m_run(); }
+            public string GetName() { return "step"; }
         }
 
         [Fact]
@@ -248,6 +268,18 @@ namespace Tests
                     m_host.Idle();
                     DocumentEventingService.Instance.Deliver(CoreUrn, "u3", "Dan", false);
                     m_host.Idle();
+                    // The user's own sync, echoed back by the service or the notification channel, shows nothing.
+                    DocumentEventingService.Instance.Deliver(CoreUrn, "alice", "alice", true);
+                    m_host.Idle();
+                    new WorksharingActivityMessageHandler(WorksharingActivityIndicator.GetInstance(), CoreUrn).Execute(new NotificationMessage { ChannelId = "c", Message = "{\"swc\": true, \"uuid\": \"alice|alice\"}" });
+                    m_host.Idle();
+                    // Closing another cloud model leaves the active one followed.
+                    Document site = m_host.Open(new Document { Title = "Site", PathName = "/cache/Site.rvt", IsWorkshared = true, IsLocalModel = true, IsModelInCloud = true, CloudModelUrn = "urn:site" });
+                    m_host.Idle();
+                    m_host.App.UIEvents.RaiseViewActivated(m_host.UI, core);
+                    m_host.App.Raise("DocumentClosing", m_host.App, new DocumentClosingEventArgs(site));
+                    DocumentEventingService.Instance.Deliver(CoreUrn, "u2", "Carol", true);
+                    m_host.Idle();
                     ManageSSO.LogOut();
                 });
                 string[] lines = output.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("indicator") || l.StartsWith("eventing")).ToArray();
@@ -255,7 +287,9 @@ namespace Tests
                 {
                     "indicator: hidden", "eventing: observer registered for " + CoreUrn, "indicator: shown (Carol)", "indicator: shown (Carol, Dan)",
                     "eventing: reported own sync start on " + CoreUrn, "eventing: reported own sync end on " + CoreUrn,
-                    "indicator: shown (Dan)", "indicator: hidden", "eventing: observer unregistered", "indicator: hidden", "eventing: off"
+                    "indicator: shown (Dan)", "indicator: hidden", "indicator: hidden", "indicator: hidden",
+                    "indicator: hidden", "indicator: hidden", "eventing: observer registered for urn:site", "indicator: hidden", "eventing: observer unregistered", "indicator: shown (Carol)",
+                    "eventing: observer unregistered", "indicator: hidden", "eventing: off"
                 }, lines);
                 Assert.Contains(Store.Read().Analytics, a => a.Properties.TryGetValue("concurrent_sync", out object value) && (string)value == "true");
             }

@@ -38,7 +38,7 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 
         public bool CanExecute(object parameter)
         {
-			if (this._revitUIApplication == null)
+			if (this._revitUIApplication == null || this._revitUIApplication.ActiveUIDocument == null)
 			{
 				return false;
 			}

@@ -118,11 +118,11 @@ namespace Autodesk.Revit.UI.Collaborate.Commands
 		}
 
 		/// <summary>
-		/// Listeners are notified only while CanExecute returns true.
+		/// Listeners are notified whichever way CanExecute now answers.
 		/// </summary>
 		public void RaiseCanExecuteChanged()
 		{
-			if (CanExecute(null) && h != null)
+			if (h != null)
 			{
 				h(this, EventArgs.Empty);
 			}

@@ -23,7 +23,7 @@ namespace Autodesk.Revit.UI.Collaborate.Converters
             var tb = (TextBlock)value;
 
             // need to make a temp text block with the same text so the actual size isn't modified
-            var testTb = new TextBlock { Text = tb.Text };
+            var testTb = new TextBlock { Text = tb.Text, FontSize = tb.FontSize, FontFamily = tb.FontFamily, FontWeight = tb.FontWeight };
             // An unbounded size yields the full single-line width of the text.
             testTb.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
 

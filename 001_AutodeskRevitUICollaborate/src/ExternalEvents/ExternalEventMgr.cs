@@ -65,9 +65,11 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
 
         public ExternalEventRequest Raise(ExternalEventTaskType type, object[] parameters)
         {
+            // A pending request is dropped for one with the latest parameters, through a new event.
             if (m_events[type].IsPending)
             {
                 m_events[type].Dispose();
+                m_events[type] = ExternalEvent.Create(m_eventHandlers[type]);
             }
 
             // The holder is created on the first raise and reused afterwards. Parameters are

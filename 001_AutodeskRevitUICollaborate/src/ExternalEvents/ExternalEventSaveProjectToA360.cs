@@ -74,7 +74,7 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
 
         /// <summary>
         /// For the local save, records whether it succeeded for ProcessLocalSaving. For the cloud
-        /// save, captures the model guid and posts the upload analytics.
+        /// save, shows a failure, or captures the model guid and posts the upload analytics.
         /// </summary>
         private void savedAsToLocalHandler(object o, DocumentSavedAsEventArgs a)
         {
@@ -90,6 +90,11 @@ namespace Autodesk.Revit.UI.Collaborate.ExternalEvents
                     m_savingToLocalTimer.Stop();
                 }
                 m_blocalSavingSucceeded = a.Status == RevitAPIEventStatus.Succeeded;
+            }
+            else if (a.Status != RevitAPIEventStatus.Succeeded)
+            {
+                // A failed upload shows the cloud failure and is logged with the error status.
+                ProcessError();
             }
             else
             {

@@ -78,10 +78,10 @@ namespace Autodesk.Revit.UI.Collaborate.Notification
         public void SetState(string channelId, Dictionary<string, object> state)
         {
             // Values are flattened to strings via ToString, so nested objects are not sent as
-            // JSON. A null value throws NullReferenceException, and a null state throws before any
-            // call is made.
-            var stateWithoutJson = new Dictionary<string, object>(state.Count);
-            foreach (KeyValuePair<string, object> kv in state)
+            // JSON. A null value throws NullReferenceException. A null state is sent as an empty
+            // one, which removes the member's state.
+            var stateWithoutJson = new Dictionary<string, object>(state?.Count ?? 0);
+            foreach (KeyValuePair<string, object> kv in state ?? new Dictionary<string, object>())
             {
                 stateWithoutJson.Add(kv.Key, kv.Value.ToString());
             }
@@ -135,8 +135,11 @@ namespace Autodesk.Revit.UI.Collaborate.Notification
 
         private void CleanupPubNub()
         {
-            // Only the listener is detached. Subscriptions on mPubNub stay as they are.
+            // The listener is detached, then every subscription is left and the client destroyed,
+            // which stops its subscribe loop, heartbeats and connections.
             mPubNub?.RemoveListener(mPubNubListener);
+            mPubNub?.UnsubscribeAll<string>();
+            mPubNub?.Destroy();
         }
 
         private void OnPubNubMessage<T>(Pubnub pubnub, PNMessageResult<T> message)

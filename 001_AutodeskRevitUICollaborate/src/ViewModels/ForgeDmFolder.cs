@@ -75,6 +75,7 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
                     // resolved.
                     PopulateChildren();
                     this.OnPropertyChanged();
+                    this.OnPropertyChanged(nameof(Children));
                 }
             }
         }

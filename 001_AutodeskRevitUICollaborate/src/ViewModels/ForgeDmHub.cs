@@ -66,6 +66,8 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
                     // Loads before notifying, as in ForgeDmFolder.
                     PopulateChildren();
                     this.OnPropertyChanged();
+                    // Children is a copy taken when read, so a bound view reads it again.
+                    this.OnPropertyChanged(nameof(Children));
                 }
             }
         }

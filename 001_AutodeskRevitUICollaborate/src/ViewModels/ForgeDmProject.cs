@@ -62,6 +62,7 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
                     _isSelected = value;
                     PopulateChildren();
                     this.OnPropertyChanged();
+                    this.OnPropertyChanged(nameof(Children));
                 }
             }
         }

@@ -132,6 +132,12 @@ namespace Autodesk.Revit.UI.Collaborate.Views
                         }
                         vm.ForgePathMRUs.Add(PathViewModel.BrowsePathPlaceHolder());
                     }
+                    else
+                    {
+                        // Cancelled: the previous path stays selected.
+                        selectedPath = vm.SelectedForgePath;
+                        ForgeDMPathsCombo.SelectedItem = selectedPath;
+                    }
                 }
                 // Assigned only when it differs, so the view model's change event is not raised
                 // again for the same path.

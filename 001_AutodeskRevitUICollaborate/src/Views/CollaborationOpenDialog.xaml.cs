@@ -50,16 +50,18 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void SetHostName(string hostName)
         {
-            if (m_instance == null)
+            // Read once: the window thread clears m_instance when the window closes.
+            var instance = m_instance;
+            if (instance == null)
             {
                 return;
             }
             // Keeps the owning main window disabled on every update, so input stays blocked while
             // the open is in progress.
-            Utils.NativeMethods.EnableWindow(m_instance.OwnerHandle, false);
+            Utils.NativeMethods.EnableWindow(instance.OwnerHandle, false);
             // All UI changes are posted to the window's own thread; callers run on another thread
             // and must not touch the controls directly.
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 this.MainMsg.Text = string.Format((string)Resources["OpenHost"], hostName);
             }));
@@ -67,13 +69,14 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void UpdateMainProgress(double percent)
         {
-            if (m_instance == null)
+            var instance = m_instance;
+            if (instance == null)
             {
                 return;
             }
 
-            Utils.NativeMethods.EnableWindow(m_instance.OwnerHandle, false);
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            Utils.NativeMethods.EnableWindow(instance.OwnerHandle, false);
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 this.MainProgress.Value = percent;
                 // Reaching 100 is the only trigger that starts the automatic close.
@@ -88,13 +91,14 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void UpdateDownloadProgress(bool isHost, bool fullDownload, string name, double percent, double speed, double remainingSize)
         {
-            if (m_instance == null)
+            var instance = m_instance;
+            if (instance == null)
             {
                 return;
             }
 
-            Utils.NativeMethods.EnableWindow(m_instance.OwnerHandle, false);
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            Utils.NativeMethods.EnableWindow(instance.OwnerHandle, false);
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 string msg;
                 // A new model name resets the load bar, so each host or link starts its load from
@@ -133,13 +137,14 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void UpdateLoadProgress(bool isHost, string name, double percent)
         {
-            if (m_instance == null)
+            var instance = m_instance;
+            if (instance == null)
             {
                 return;
             }
 
-            Utils.NativeMethods.EnableWindow(m_instance.OwnerHandle, false);
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            Utils.NativeMethods.EnableWindow(instance.OwnerHandle, false);
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 // A load for a different model, or one whose download never reported 100, first
                 // marks the download as finished so the panel never shows a stale partial
@@ -158,7 +163,13 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void showError()
         {
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            var instance = m_instance;
+            if (instance == null)
+            {
+                return;
+            }
+
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 ((Storyboard)Resources["Failed"]).Begin();
             }));
@@ -166,7 +177,13 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         public void UpdateErrorMessage(string msg)
         {
-            m_instance.Dispatcher.BeginInvoke((Action)(() =>
+            var instance = m_instance;
+            if (instance == null)
+            {
+                return;
+            }
+
+            instance.Dispatcher.BeginInvoke((Action)(() =>
             {
                 this.FailMsg.Text = msg;
             }));
@@ -238,10 +255,15 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         /// <summary>
         /// Blocks the calling thread until the timer-driven close runs. It only returns if
-        /// CloseWindow has been started.
+        /// CloseWindow has been started, or at once when the window has already closed or been
+        /// cancelled.
         /// </summary>
         internal void EnsureClosed()
         {
+            if (m_instance == null)
+            {
+                return;
+            }
             m_waitingClose = true;
             m_event.WaitOne();
         }
@@ -256,7 +278,7 @@ namespace Autodesk.Revit.UI.Collaborate.Views
             // owner can be disabled while it is shown.
             OwnerHandle = Process.GetCurrentProcess().MainWindowHandle;
             m_windowInteropHelper = new System.Windows.Interop.WindowInteropHelper(this);
-            Handle = m_windowInteropHelper.Handle;
+            Handle = m_windowInteropHelper.EnsureHandle();
             m_windowInteropHelper.Owner = OwnerHandle;
 
             Utils.NativeMethods.EnableWindow(Handle, true);
@@ -348,7 +370,7 @@ namespace Autodesk.Revit.UI.Collaborate.Views
 
         protected override bool OnContextHelp()
         {
-            ContextualHelp help = new ContextualHelp(ContextualHelpType.ChmFile, CollaborateUIRes.TroubleShootingHelpResourceId);
+            ContextualHelp help = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.TroubleShootingHelpResourceId);
             help.Launch();
             return true;
         }

@@ -149,9 +149,9 @@ namespace Autodesk.Revit.UI.Collaborate.Views
             if (args is TaskDialogShowingEventArgs)
             {
                 var taskDlg = args as TaskDialogShowingEventArgs;
-                // Only dialog ids in the allow-list are captured. Any other dialog is shown by
-                // Revit as usual.
-                if (mAllowedTaskDialogId.Contains(taskDlg.DialogId))
+                // Only dialog ids in the allow-list are captured, and only while the window is
+                // there to show them. Any other dialog is shown by Revit as usual.
+                if (m_instance != null && mAllowedTaskDialogId.Contains(taskDlg.DialogId))
                 {
                     UpdateErrorMessage(taskDlg.Message);
                     // Closing the dialog here keeps it from blocking the synchronize. Its text now
@@ -751,7 +751,7 @@ namespace Autodesk.Revit.UI.Collaborate.Views
             m_windowInteropHelper.Owner = OwnerHandle;
             // The HWND is created here, before Show, so it can be enabled and brought to front
             // now.
-            Handle = m_windowInteropHelper.Handle;
+            Handle = m_windowInteropHelper.EnsureHandle();
 
             NativeMethods.EnableWindow(Handle, true);
             NativeMethods.SetForegroundWindow(Handle);
@@ -834,11 +834,11 @@ namespace Autodesk.Revit.UI.Collaborate.Views
         {
             NativeMethods.EnableWindow(Handle, false);
             NativeMethods.EnableWindow(OwnerHandle, true);
-            // Hiding instead of closing leaves m_close unset. Clearing m_instance makes later
-            // static calls skip this window.
+            // Closing ends the worker thread's wait; the Closed handler sets m_close and clears
+            // m_instance, so later static calls skip this window.
             if (m_instance != null)
             {
-                m_instance.Hide();
+                m_instance.Close();
                 m_instance = null;
             }
         }

@@ -87,6 +87,8 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
           mOpenModelUI = null;
           mHostDocOpeningProgresHandler = null;
         }
+        // The next open's first progress event then creates a new download indicator.
+        mDownloadIndicator = null;
         return;
       }
 
@@ -147,6 +149,7 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
             mOpenModelUI.showError();
             mOpenModelUI = null;
           }
+          mDownloadIndicator = null;
           return;
         }
 

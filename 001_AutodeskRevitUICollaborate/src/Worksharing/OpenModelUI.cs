@@ -41,7 +41,8 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
       mSubIndicators = new Stack<KeyValuePair<string, KeyValuePair<Action<bool, double, double, double>, Action<double>>>>();
       mOpenDialog = CollaborationOpenDialog.Instance();
       mOpenDialog.SetHostName(getFileName(hostPath));
-      mOpenDialog.PostCloseAction = dialogClosed;
+      // Added to, not replaced: an earlier instance sharing the open dialog also hears of its close.
+      mOpenDialog.PostCloseAction += dialogClosed;
       mUIApp.DialogBoxShowing += handleDialogBoxShowing;
       // Event handlers stay registered until an idle call finds the dialog closed.
       mUIApp.Idling += unregisterEvent;
@@ -50,11 +51,16 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
     public Action<bool, double, double, double> startDownload(string path)
     {
       bool isHost = string.Equals(path, mHostPath, StringComparison.CurrentCultureIgnoreCase);
-      // When the top entry already matches the path, it is reused instead of pushing a duplicate.
+      // When the top entry already matches the path, it is reused instead of pushing a duplicate;
+      // an entry from startLoad has no download callback and gives way to one that has.
       if (mSubIndicators.Count > 0
           && string.Equals(mSubIndicators.Peek().Key, path, StringComparison.CurrentCultureIgnoreCase))
       {
-        return mSubIndicators.Peek().Value.Key;
+        if (mSubIndicators.Peek().Value.Key != null)
+        {
+          return mSubIndicators.Peek().Value.Key;
+        }
+        mSubIndicators.Pop();
       }
       mSubIndicators.Push(new KeyValuePair<string, KeyValuePair<Action<bool, double, double, double>, Action<double>>>(
                             path,
@@ -96,7 +102,7 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
 
     public void showError()
     {
-      mOpenDialog.showError();
+      mOpenDialog?.showError();
     }
 
     private void dialogClosed()
@@ -106,6 +112,12 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
 
     private void handleDialogBoxShowing(object sender, DialogBoxShowingEventArgs args)
     {
+      // Once the progress dialog has closed, task dialogs are left to the user.
+      var openDialog = mOpenDialog;
+      if (openDialog == null)
+      {
+        return;
+      }
       if (args is TaskDialogShowingEventArgs)
       {
         var taskDialogArgs = args as TaskDialogShowingEventArgs;
@@ -113,11 +125,11 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
         // rather than the dialog being dismissed.
         if (taskDialogArgs.DialogId.Equals("TaskDialog_Unresolved_References"))
         {
-          mOpenDialog.EnsureClosed();
+          openDialog.EnsureClosed();
           return;
         }
         // Other task dialogs are suppressed and their message is shown in the progress dialog.
-        mOpenDialog.UpdateErrorMessage(taskDialogArgs.Message);
+        openDialog.UpdateErrorMessage(taskDialogArgs.Message);
         if (!taskDialogArgs.OverrideResult(IDCLOSE))
         {
           mApp.WriteJournalComment(string.Format("OpenModelScope warning: Failed to dismiss dialog {0}", taskDialogArgs.DialogId), false);
@@ -157,7 +169,7 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
                                ? 1
                                : accumulatedSize / totalSize;
         downloadPercent *= 100;
-        mOpenDialog.UpdateDownloadProgress(isHost, fullDownload, getFileName(path), downloadPercent, speed, totalSize - accumulatedSize);
+        mOpenDialog?.UpdateDownloadProgress(isHost, fullDownload, getFileName(path), downloadPercent, speed, totalSize - accumulatedSize);
         if (isHost)
         {
           mMainIndicator(downloadPercent, true);
@@ -169,7 +181,7 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
     {
       return (percent) =>
       {
-        mOpenDialog.UpdateLoadProgress(isHost, getFileName(path), percent);
+        mOpenDialog?.UpdateLoadProgress(isHost, getFileName(path), percent);
         if (isHost)
         {
           mMainIndicator(percent, false);
@@ -185,7 +197,7 @@ namespace Autodesk.Revit.UI.Collaborate.Worksharing
         // The download takes the first part of the main bar. For example, with full download (0.5)
         // a load at 40 percent shows 50 + 0.5 * 40 = 70.
         double realPercent = inDownload ? downloadPortion * percent : downloadPortion * 100 + (1 - downloadPortion) * percent;
-        mOpenDialog.UpdateMainProgress(realPercent);
+        mOpenDialog?.UpdateMainProgress(realPercent);
       };
     }
   }

@@ -120,8 +120,9 @@ namespace Autodesk.Revit.UI.Collaborate.WorksharingActivities
 		
         private ModelSyncState GetGlobalSyncState(string userId, ModelSyncState currentMessageState)
         {
-            // Only a Sync state is refined; every other state passes through.
-            if (currentMessageState != ModelSyncState.Sync)
+            // Only a Sync state, or the signed-in user's own sync, is refined; every other state
+            // passes through.
+            if (currentMessageState != ModelSyncState.Sync && !userId.Contains(ManageSSO.getLoginUserId()))
             {
                 return currentMessageState;
             }

@@ -164,7 +164,7 @@ public class WorksharingActivityIndicator : IDisposable, IAdWebServicesObserver
             CollaborateUtils.JournalCollaborationStatus("WAI", $"Channel for {modelUrn} becomes unavailable.");
             // keepTrack is true so the entry survives with an empty observer id and the UI can
             // still show the unavailable state.
-            EndMonitoring(modelUrn, true);
+            EndMonitoring(modelUrn, true, _activeSupportedDocument);
         });
     }
 
@@ -244,11 +244,12 @@ public class WorksharingActivityIndicator : IDisposable, IAdWebServicesObserver
         if (urn.Length == 0)
             return;
 
-        // Runs before the active document is cleared, because EndMonitoring unregisters through
-        // _activeSupportedDocument.
-        EndMonitoring(urn, false);
+        // Unregisters through the closing document; the active document is cleared only when it
+        // is the one closing.
+        EndMonitoring(urn, false, args.Document);
 
-        _activeSupportedDocument = null;
+        if (args.Document.Equals(_activeSupportedDocument))
+            _activeSupportedDocument = null;
     }
 
     /// <summary>
@@ -323,15 +324,15 @@ public class WorksharingActivityIndicator : IDisposable, IAdWebServicesObserver
         }
     }
 
-    private void EndMonitoring(string modelUrn, bool keepTrack)
+    private void EndMonitoring(string modelUrn, bool keepTrack, Document document)
     {
         var modelInfo = GetModelInfo(modelUrn, nameof(EndMonitoring));
         if (modelInfo == null)
             return;
 
         // unsubscribe from observer
-        _activeSupportedDocument?.GetService<IDocumentEventingService>()
-                                            .UnregisterSyncWithCentralEventObserverAsync(_activeSupportedDocument, modelInfo.ObserverId).Wait();
+        document?.GetService<IDocumentEventingService>()
+                               .UnregisterSyncWithCentralEventObserverAsync(document, modelInfo.ObserverId).Wait();
 
         // if asked, keep the url entry for later use.
         // this is used when a model becomes unavailable.
@@ -402,7 +403,7 @@ public class WorksharingActivityIndicator : IDisposable, IAdWebServicesObserver
         var keyArray = mSubscribedModelInfo.Where(x => x.Key != sNonSupportedModelUrn).Select(x => x.Key).ToList();
         foreach (var key in keyArray)
         {
-            EndMonitoring(key, false);
+            EndMonitoring(key, false, _activeSupportedDocument);
         }
 
         // remove the WIA from UI when logs out

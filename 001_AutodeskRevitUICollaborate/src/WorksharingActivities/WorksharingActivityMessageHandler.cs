@@ -191,11 +191,12 @@ namespace Autodesk.Revit.UI.Collaborate.WorksharingActivities
         }
 
         /// <summary>
-        /// A completed sync still reports in progress while any other tracked user is syncing.
+        /// A completed sync, or the signed-in user's own, still reports in progress while any other
+        /// tracked user is syncing.
         /// </summary>
         private ModelSyncState GetGlobalSyncState(string userId, ModelSyncState currentMessageState)
         {
-            if (currentMessageState != ModelSyncState.SYNC_COMPLETE)
+            if (currentMessageState != ModelSyncState.SYNC_COMPLETE && !userId.Contains(ManageSSO.getLoginUserId()))
             {
                 return currentMessageState;
             }

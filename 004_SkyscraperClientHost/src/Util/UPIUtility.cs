@@ -57,12 +57,12 @@ namespace SkyscraperClientHost.Util
                                     break;
                                 case "build":
                                     // Build is the file version of the file named by a
-                                    // FileAttributeReader element under the next node. If several
+                                    // FileAttributeReader element under the next element. If several
                                     // match, the last one wins.
-                                    var descendants = ((XElement)child.NextNode).DescendantNodes();
+                                    var descendants = child.ElementsAfterSelf().First().Descendants();
                                     foreach (XElement x in descendants)
                                     {
-                                        if (x.Attribute("name").Value.Equals("FileAttributeReader"))
+                                        if ((string)x.Attribute("name") == "FileAttributeReader")
                                         {
                                             var path = x.Attribute("path").Value;
                                             var filepath = revitAssemblyPath + @"\UPI\" + path;
