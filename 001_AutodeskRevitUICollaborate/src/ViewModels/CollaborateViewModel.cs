@@ -31,49 +31,41 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             HasR360Access = false;
         }
 
-        private static bool s_helpBindingRegistered;
-
         private void SetupCommands()
         {
             OKCommand =
                 new DelegateCommand(this.OKButtonCommand);
 
             // Setup for Help popup links on single instance of window!
-            // Registered once for the class, and only for elements whose data context is this
-            // view model, so bindings do not pile up and Help elsewhere is left alone.
-            if (!s_helpBindingRegistered)
+            RegisterHelpBinding(
+            (x, y) =>
             {
-                s_helpBindingRegistered = true;
-                CommandManager.RegisterClassCommandBinding(typeof(FrameworkElement), new CommandBinding(ApplicationCommands.Help,
-                (x, y) =>
+                ContextualHelp help;
+
+                // The binding is class-wide on FrameworkElement, so the help page is chosen by the
+                // Name of the element that handles Help.
+                switch (((FrameworkElement)x).Name)
                 {
-                    ContextualHelp help;
+                    // These cases must match element names in the XAML. For InviteUsersHelpLink,
+                    // Help from the Hyperlink bubbles to its named TextBlock. A renamed element
+                    // falls to the general collaborate help.
+                    case "InviteUsersHelpLink":
+                        help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.InviteUsersHelp);
+                        break;
+                    case "A360ProjectHelpLink":
+                        help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.A360ProjectHelpResourceId);
+                        break;
+                    case "ChooseMethodHelpLink":
+                        help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.CollaborateHelpResourceId);
+                        break;
+                    default:
+                        help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.CollaborateHelpResourceId);
+                        break;
+                }
 
-                    // The binding is class-wide on FrameworkElement, so the help page is chosen by the
-                    // Name of the element that handles Help.
-                    switch (((FrameworkElement)x).Name)
-                    {
-                        // These cases must match element names in the XAML. For InviteUsersHelpLink,
-                        // Help from the Hyperlink bubbles to its named TextBlock. A renamed element
-                        // falls to the general collaborate help.
-                        case "InviteUsersHelpLink":
-                            help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.InviteUsersHelp);
-                            break;
-                        case "A360ProjectHelpLink":
-                            help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.A360ProjectHelpResourceId);
-                            break;
-                        case "ChooseMethodHelpLink":
-                            help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.CollaborateHelpResourceId);
-                            break;
-                        default:
-                            help = new ContextualHelp(ContextualHelpType.Url, CollaborateUIRes.CollaborateHelpResourceId);
-                            break;
-                    }
-
-                    help.Launch();
-                },
-                (x, y) => y.CanExecute = ((FrameworkElement)x).DataContext is CollaborateViewModel));
+                help.Launch();
             }
+            );
 
             //Workaround for Entitlement Server timeout issue. If user tries to login, then clicks elsewhere, we have los of control without SSO.
             if (ManageSSO.isLoginValid())

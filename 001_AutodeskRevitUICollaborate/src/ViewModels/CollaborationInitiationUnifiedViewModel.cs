@@ -87,26 +87,16 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             SelectedForgePath = selectHintPh;
         }
 
-        private static bool s_helpBindingRegistered;
-
         private void SetupCommands()
         {
             OkCommand = new DelegateCommand(OkButtonCommand, CanExecuteOkButtonCommand);
 
-            // Registered once for the class, and only for elements whose data context is this
-            // view model, so bindings do not pile up and Help elsewhere is left alone.
-            if (!s_helpBindingRegistered)
-            {
-                s_helpBindingRegistered = true;
-                CommandManager.RegisterClassCommandBinding(typeof(FrameworkElement), new CommandBinding(
-                        ApplicationCommands.Help,
-                        new ExecutedRoutedEventHandler(delegate (object x, ExecutedRoutedEventArgs y)
-                        {
-                            ContextualHelp help = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
-                            help.Launch();
-                        }),
-                        new CanExecuteRoutedEventHandler((x, y) => y.CanExecute = ((FrameworkElement)x).DataContext is CollaborationInitiationUnifiedViewModel)));
-            }
+            RegisterHelpBinding(
+                    new ExecutedRoutedEventHandler(delegate (object x, ExecutedRoutedEventArgs y)
+                    {
+                        ContextualHelp help = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
+                        help.Launch();
+                    }));
         }
 
         public DelegateCommand OkCommand { get; set; }

@@ -82,8 +82,6 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             SelectedCloudProject = placeHolder;
         }
 
-        private static bool s_helpBindingRegistered;
-
         /// <summary>
         /// Set up commands for buttons.
         /// </summary>
@@ -92,21 +90,12 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             OKCommand = new DelegateCommand(OKButtonCommand, CanExecuteOKButtonCommand);
 
             // Set up help command (global help callback and use WPF "help" command)
-            // Registered once for the class, and only for elements whose data context is this
-            // view model, so bindings do not pile up and Help elsewhere is left alone.
-            if (!s_helpBindingRegistered)
-            {
-                s_helpBindingRegistered = true;
-                CommandManager.RegisterClassCommandBinding(
-                    typeof(FrameworkElement), new CommandBinding(
-                        ApplicationCommands.Help,
-                        new ExecutedRoutedEventHandler((x, y) =>
-                        {
-                            ContextualHelp contextualHelp = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
-                            contextualHelp.Launch();
-                        }),
-                        new CanExecuteRoutedEventHandler((x, y) => y.CanExecute = ((FrameworkElement)x).DataContext is CollaborationInitiationViewModel)));
-            }
+            RegisterHelpBinding(
+                    new ExecutedRoutedEventHandler((x, y) =>
+                    {
+                        ContextualHelp contextualHelp = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
+                        contextualHelp.Launch();
+                    }));
         }
         #endregion
 

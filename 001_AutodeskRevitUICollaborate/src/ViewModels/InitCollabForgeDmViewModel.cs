@@ -65,30 +65,19 @@ namespace Autodesk.Revit.UI.Collaborate.ViewModels
             SelectedForgeDmItem = root;
         }
 
-        private static bool s_helpBindingRegistered;
-
         private void SetupCommands()
         {
             OkCommand = new DelegateCommand(OkButtonCommand, CanExecuteOkButtonCommand);
 
             // Set up help command (global help callback and use WPF "help" command)
-            // Registered once for the class, and only for elements whose data context is this
-            // view model, so bindings do not pile up and Help elsewhere is left alone.
-            if (!s_helpBindingRegistered)
-            {
-                s_helpBindingRegistered = true;
-                CommandManager.RegisterClassCommandBinding(
-                    typeof(FrameworkElement), new CommandBinding(
-                        ApplicationCommands.Help,
-                        new ExecutedRoutedEventHandler((x, y) =>
-                        {
-                            // The binding is registered for the FrameworkElement class, so the Help
-                            // command from any element of this dialog opens this topic.
-                            ContextualHelp contextualHelp = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
-                            contextualHelp.Launch();
-                        }),
-                        new CanExecuteRoutedEventHandler((x, y) => y.CanExecute = ((FrameworkElement)x).DataContext is InitCollabForgeDmViewModel)));
-            }
+            RegisterHelpBinding(
+                    new ExecutedRoutedEventHandler((x, y) =>
+                    {
+                        // The binding is registered for the FrameworkElement class, so the Help
+                        // command from any element of this dialog opens this topic.
+                        ContextualHelp contextualHelp = new ContextualHelp(ContextualHelpType.ResourceID, CollaborateUIRes.A360ProjectHelpResourceId);
+                        contextualHelp.Launch();
+                    }));
         }
         #endregion
 
